@@ -44,5 +44,5 @@ public static class CommandPhrases
     public static bool CanHold(VoiceCommand cmd) =>
         cmd.Action.Control is not null
         && (cmd.Holdable ?? cmd.Action.Type is ActionType.Hold or ActionType.Repeat or ActionType.Stick)
-        && cmd.Action.Type is ActionType.Press or ActionType.Hold or ActionType.Repeat or ActionType.Stick;
+        && cmd.Action.Type is ActionType.Tap or ActionType.Hold or ActionType.Repeat or ActionType.Stick;
 }

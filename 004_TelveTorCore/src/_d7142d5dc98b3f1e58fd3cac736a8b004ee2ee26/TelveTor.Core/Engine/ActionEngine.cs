@@ -19,7 +19,7 @@ public sealed class ActionEngine
     private CancellationTokenSource _stopAll = new();
 
     /// <summary>Survey of the screen — region names found on it.</summary>
-    public Func<CancellationToken, Task<LiveSlots>>? SeeSlots { get; set; }
+    public Func<CancellationToken, Task<LiveSlots?>>? SeeSlots { get; set; }
 
     /// <summary>True while the screen reader is producing frames.</summary>
     public Func<bool>? ScreenReadingWorks { get; set; }
