@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using TelveTor.Core.Model;
 using TelveTor.Core.Parsing;
+using TelveTor.Windows.Network;
 
 namespace TelveTor.App;
 
@@ -273,7 +274,7 @@ public partial class App : Application
         }
         // A moment for an inventory that's only just opened, then look for it.
         await Task.Delay(400);
-        var live = await _controller.SeeSlotsAsync(withIcons: true);
+        var live = await _controller.SeeSlotsAsync(fresh: true);
         if (live is null && _controller.InventoryVisionWorks) { StopNumbers(); _controller.Notice("No inventory on screen: slot numbers not shown"); return; }
         _numbers.ShowOver(_controller.GameWindow, Merge(live, profile), null, live?.Occupied);
         _numbersRefresh ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
@@ -286,7 +287,7 @@ public partial class App : Application
     {
         if (_numbers is null || _controller is null || !_numbers.IsShowing) { _numbersRefresh?.Stop(); return; }
         if (!_controller.GameInFront()) { StopNumbers(); _controller.Notice("Game not in front: slot numbers hidden"); return; }
-        var live = await _controller.SeeSlotsAsync(withIcons: true);
+        var live = await _controller.SeeSlotsAsync(fresh: true);
         if (live is null) { StopNumbers(); _controller.Notice("Inventory closed: slot numbers hidden"); return; }
         _numbers.ShowOver(_controller.GameWindow, Merge(live, _controller.ActiveProfile.Slots), null, live.Occupied);
     }

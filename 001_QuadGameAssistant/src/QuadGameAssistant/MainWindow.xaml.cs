@@ -287,7 +287,7 @@ public partial class MainWindow : Window
 
     // --- Voice lock -------------------------------------------------------
 
-    private void TrainVoice_Click(object sender, RoutedEventArgs e) => _app.ShowVoiceTraining(guided: false);
+    private void TrainVoice_Click(object sender, RoutedEventArgs e) => _app.ShowVoiceTraining();
 
     private void SyncVoiceLock()
     {
@@ -306,10 +306,10 @@ public partial class MainWindow : Window
 
         if (_controller.LastVoiceCheck is { } check)
         {
-            VoiceLastCheck.Text = check.Matched
+            VoiceLastCheck.Text = check.Mine
                 ? $"✔ you ({check.Score:+0.00;-0.00})"
                 : $"✖ not you ({check.Score:+0.00;-0.00}), ignored";
-            VoiceLastCheck.Foreground = (System.Windows.Media.Brush)FindResource(check.Matched ? "StatusGood" : "StatusWarn");
+            VoiceLastCheck.Foreground = (System.Windows.Media.Brush)FindResource(check.Mine ? "StatusGood" : "StatusWarn");
         }
 
         // Command word ("Hey GPT" style).
@@ -1626,7 +1626,7 @@ public partial class MainWindow : Window
         OutputText.Text = profile.Output switch
         {
             OutputPreference.QuadStick => connected ? "QuadStick" : "Profile needs the QuadStick",
-            OutputPreference.KeyboardMouse => "Keyboard & mouse (profile setting)",
+            OutputPreference.Keyboard => "Keyboard & mouse (profile setting)",
             _ => connected ? "QuadStick (chat via keyboard)" : "Keyboard & mouse",
         };
 

@@ -546,7 +546,7 @@ public sealed class AssistantController : IDisposable
                 if (_items.Recognize(look) is { } hit)
                 {
                     result[slot] = hit.Label;
-                    learned |= _items.Reinforce(look, hit.Label, hit.Distance);
+                    learned |= _items.Reinforce(look, hit.Label, hit.Score);
                 }
             }
         }, ct);
@@ -685,7 +685,7 @@ public sealed class AssistantController : IDisposable
         if (Paused)
             return;
         Paused = true;
-        _engine.StopAllAsync(releaseGenericPad: true);   // key up / release the stick / back to centre
+        _engine.StopAllAsync(sweep: true);   // key up / release the stick / back to centre
         _gestures.EndAll();
         NumbersRequested?.Invoke("hide");         // close the number panel too
         Log?.Invoke("Assistant paused. Say \"resume assistant\" to carry on.");
@@ -718,7 +718,7 @@ public sealed class AssistantController : IDisposable
         if (!Paused)
             return false;
         return !matches.Any(m =>
-            m.Command?.Action is { Type: ActionType.HeadCamera, Text: "resume" } || EndsSharing(m));
+            m.Command?.Action is { Type: ActionType.Camera, Text: "resume" } || EndsSharing(m));
     }
 
     /// <summary>Raised for "end sharing"; the shell answers.</summary>
@@ -734,9 +734,9 @@ public sealed class AssistantController : IDisposable
     private static readonly VoiceCommand[] BuiltInCommands =
     [
         new() { Phrase = "disconnect", Alternatives = ["stop sharing", "stop screen sharing", "end screen sharing"],
-                Action = new ActionSpec { Type = ActionType.HeadCamera, Text = EndSharingRequest } },
+                Action = new ActionSpec { Type = ActionType.Camera, Text = EndSharingRequest } },
         new() { Phrase = "back to game", Alternatives = ["back to the game", "switch to game", "switch to the game", "show the game"],
-                Action = new ActionSpec { Type = ActionType.HeadCamera, Text = FocusGameRequest } },
+                Action = new ActionSpec { Type = ActionType.Camera, Text = FocusGameRequest } },
     ];
 
     public void BeginCalibration()
@@ -850,13 +850,13 @@ public sealed class AssistantController : IDisposable
             return;
         }
         Log?.Invoke($"Gesture {g.Gesture} -> {command.Phrase}");
-        _engine.ExecuteAsync([new CommandMatch(MatchKind.Exact, command, new Dictionary<string, string>())]);
+        _engine.ExecuteAsync([new CommandMatch(MatchKind.Execute, command, new Dictionary<string, string>())]);
     }
 
     private void OnGestureEnded(GestureBinding g)
     {
         var command = FindCommand(g.Command);
-        if (command is { Action.Type: ActionType.Sustained })
+        if (command is { Action.Type: ActionType.Hold })
             _engine.ReleaseCommandAsync(command);   // ends the command's own trigger (e.g. mouse buttons) too
     }
 
@@ -1324,7 +1324,7 @@ public sealed class AssistantController : IDisposable
     }
 
     /// <summary>Release everything the assistant is holding.</summary>
-    public Task ReleaseAllAsync() => _engine.StopAllAsync(releaseGenericPad: true);
+    public Task ReleaseAllAsync() => _engine.StopAllAsync(sweep: true);
 
     // ---- Commands injected from outside ---------------------------------------------
 
@@ -1420,8 +1420,8 @@ public sealed class AssistantController : IDisposable
         var matches = MatchSpoken(r.Text, out _, out _);
         if (!OnlyLetsGo(matches) && !TalkKeyHeld(r))
             return;                               // push-to-talk key not held, and not a release
-        var multiple = matches.Count(m => m.Kind is MatchKind.Exact or MatchKind.Gated) > 1;
-        var threshold = matches.Count > 0 && matches.All(m => m.Command?.Action.Type == ActionType.HeadCamera) && !multiple ? AppCommandConfidence
+        var multiple = matches.Count(m => m.Kind is MatchKind.Execute or MatchKind.HoldCommand) > 1;
+        var threshold = matches.Count > 0 && matches.All(m => m.Command?.Action.Type == ActionType.Camera) && !multiple ? AppCommandConfidence
                         : multiple ? Math.Max(Settings.FastPathConfidence, ChainConfidence)
                         : Sticky(matches) ? (WhisperBehind ? Math.Max(ActiveProfile.MinConfidence, StickySlowConfidence) : Math.Max(Settings.FastPathConfidence, StickyConfidence))
                         : WhisperBehind ? Math.Max(ActiveProfile.MinConfidence, SlowPathConfidence)   // acts alone: hold a little harder
@@ -1637,11 +1637,11 @@ public sealed class AssistantController : IDisposable
     }
 
     private static bool OnlyLetsGo(IReadOnlyList<CommandMatch> matches) =>
-        matches.Count > 0 && matches.All(m => m.Kind is MatchKind.Release or MatchKind.Cancel || EndsSharing(m));
+        matches.Count > 0 && matches.All(m => m.Kind is MatchKind.ReleaseCommand or MatchKind.StopAll || EndsSharing(m));
 
     /// <summary>"End sharing" takes effect at once, just like "release".</summary>
     private static bool EndsSharing(CommandMatch m) =>
-        m.Command?.Action is { Type: ActionType.HeadCamera, Text: EndSharingRequest };
+        m.Command?.Action is { Type: ActionType.Camera, Text: EndSharingRequest };
 
     /// <summary>
     /// Matches that stop, hold or switch something: acting on a misreading of these costs most.
@@ -1649,10 +1649,10 @@ public sealed class AssistantController : IDisposable
     /// <param name="matches">The matches.</param>
     /// <returns>Whether any of the matches is such a command.</returns>
     private static bool Sticky(IReadOnlyList<CommandMatch> matches) =>
-        matches.Any(m => m.Kind == MatchKind.Cancel || m.Kind == MatchKind.Release
-            || (m.Kind == MatchKind.Exact && m.Command?.Exclusive == true)
-            || (m.Kind == MatchKind.Exact && m.Command?.Action is
-            { Type: ActionType.Sustained or ActionType.Mode } or
+        matches.Any(m => m.Kind == MatchKind.StopAll || m.Kind == MatchKind.ReleaseCommand
+            || (m.Kind == MatchKind.Execute && m.Command?.Exclusive == true)
+            || (m.Kind == MatchKind.Execute && m.Command?.Action is
+            { Type: ActionType.Hold or ActionType.Mode } or
             { Type: ActionType.Toggle, DurationMs: <= 0 }));
 
     // Phrases heard while the game is not in front only act when they cannot type into another window:
@@ -1671,9 +1671,9 @@ public sealed class AssistantController : IDisposable
         }
         if (matches.Count == 0 || GameInFront())
             return matches;
-        var inSafe = matches.Where(m => m.Kind is MatchKind.Cancel or MatchKind.Release
-            || m.Command?.Action.Type is ActionType.HardNumbering or ActionType.NumberInputMode
-                or ActionType.HeadCamera).ToList();
+        var inSafe = matches.Where(m => m.Kind is MatchKind.StopAll or MatchKind.ReleaseCommand
+            || m.Command?.Action.Type is ActionType.Numbers
+                or ActionType.Camera).ToList();
         if (inSafe.Count == matches.Count)
             return matches;
         var front = Foreground?.ProcessName;
@@ -1696,8 +1696,8 @@ public sealed class AssistantController : IDisposable
         var last = _lastFastMatches;
         if (last.Count == 0 || Math.Abs(speechEnd - _lastFastSpeechEndMs) >= 700)
             return false;
-        return !last.Any(m => m.Kind == MatchKind.Exact &&
-            m.Command?.Action.Type is ActionType.Sustained or ActionType.Mode or ActionType.Toggle);
+        return !last.Any(m => m.Kind == MatchKind.Execute &&
+            m.Command?.Action.Type is ActionType.Hold or ActionType.Mode or ActionType.Toggle);
     }
 
     /// <summary>
@@ -1708,8 +1708,8 @@ public sealed class AssistantController : IDisposable
     {
         var held = _lastFastMatches;
         _lastFastMatches = [];                      // a second reading of the same phrase must not undo twice
-        var checkable = held.Where(m => m.Kind == MatchKind.Exact &&
-            m.Command?.Action.Type is ActionType.Sustained or ActionType.Mode or ActionType.Toggle).ToList();
+        var checkable = held.Where(m => m.Kind == MatchKind.Execute &&
+            m.Command?.Action.Type is ActionType.Hold or ActionType.Mode or ActionType.Toggle).ToList();
         if (checkable.Count == 0)
             return;
         var heard = _matcher.Match(whisper.Text);
@@ -1764,7 +1764,7 @@ public sealed class AssistantController : IDisposable
         }
         else if (_engine.IsBusy && _gameProfile?.MatchesProcess(app.ProcessName) != true)
         {
-            _engine.StopAllAsync(releaseGenericPad: false);   // another app is in front: let go of everything but the generic pad
+            _engine.StopAllAsync(sweep: false);   // another app is in front: let go of everything but the generic pad
             Log?.Invoke($"Left the game ({app.ProcessName} in front): released everything");
         }
         if (_gameProfile?.MatchesProcess(app.ProcessName) == true)
@@ -1781,7 +1781,7 @@ public sealed class AssistantController : IDisposable
     {
         _gameProfile = game;
         var effective = Store.Effective(game);
-        _engine.StopAllAsync(releaseGenericPad: false);
+        _engine.StopAllAsync(sweep: false);
         _engine.Profile = effective;
         _matcher = new CommandMatcher(WithBuiltIns(effective.Commands));
         _gestures.EndAll();
@@ -1883,7 +1883,7 @@ public sealed class AssistantController : IDisposable
         Network.Dispose();
         _headMouse.Dispose();
         _face.Dispose();
-        _engine.StopAllAsync(releaseGenericPad: true).Wait(TimeSpan.FromMilliseconds(500));
+        _engine.StopAllAsync(sweep: true).Wait(TimeSpan.FromMilliseconds(500));
         _sapi?.Dispose();
         _whisper?.Dispose();
         _mic?.Dispose();

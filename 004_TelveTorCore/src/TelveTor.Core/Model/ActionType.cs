@@ -23,5 +23,8 @@ public enum ActionType
     Camera,     // move the camera a direction a few steps: "look left five"
     TeachItem,  // show the scanner the named items and save each picture: "learn these drumsticks"
     WhatItem,   // say the name of what the selected radial item is: "what item"
-    Look        // move the mouse: "move mouse up 150 pixels"
+    Look,       // move the mouse: "move mouse up 150 pixels"
+    Mute,       // mute or unmute the game's voice chat
+    Bcast,      // talk to everyone on the game's voice chat
+    Com         // talk on the team's voice channel
 }

@@ -90,7 +90,7 @@ public sealed class TrendChart : FrameworkElement
 
         // Data: pixel bins over the live window → line + soft area
         int n = Math.Max(10, (int)(plot.Width / 2));
-        var bins = MetricHistory.Downsample(_samples, from, _now, n);
+        List<(DateTime T, double Val, double Lo, double Hi)> bins = MetricHistory.Downsample(_samples, from, _now, n);
         // Show the min–max envelope only when each bin spans more than 1.5 seconds.
         bool showBand = (Span.TotalSeconds / n) > 1.5;
         if (bins.Count == 0)
