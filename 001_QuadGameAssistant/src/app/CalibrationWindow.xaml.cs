@@ -60,8 +60,8 @@ public partial class CalibrationWindow : Window
         _run = new CancellationTokenSource();
         try
         {
-            foreach (CalibrationStep step in new[] { CalibrationStep.Centre, CalibrationStep.TurnLeft,
-                CalibrationStep.TurnRight, CalibrationStep.TurnUp, CalibrationStep.TurnDown })
+            foreach (CalibrationStep step in new[] { CalibrationStep.Centre, CalibrationStep.Left,
+                CalibrationStep.Right, CalibrationStep.Up, CalibrationStep.Down })
                 await RunStep(step, _run.Token);
             Finish();
         }

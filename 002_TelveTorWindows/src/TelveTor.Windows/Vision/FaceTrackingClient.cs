@@ -242,7 +242,7 @@ public sealed class FaceTrackingClient : IDisposable
             var frame = new FaceFrame(
                 Face: face,
                 Yaw: Num("yaw", in root), Pitch: Num("pitch", in root), Roll: Num("roll", in root),
-                Fps: Num("fps", in root), Blend: blend, Ts: (long)Num("t", in root));
+                Fps: Num("fps", in root), Blend: blend, TimeMs: (long)Num("t", in root));
             Latest = frame;
             Frame?.Invoke(frame);
         }
