@@ -1259,7 +1259,7 @@ public partial class MainWindow : Window
                 SpeedStatus.Text = $"{p.Server.Name} ({p.Server.Provider})";
                 switch (p.Phase)
                 {
-                    case SpeedPhase.Latency:
+                    case SpeedPhase.Ping:
                         Gauge.CenterOverride = "PING";
                         Gauge.Accent = color.FromRgb(174, 187, 216);
                         Gauge.AnimateTo(0, "MEASURING PING");
