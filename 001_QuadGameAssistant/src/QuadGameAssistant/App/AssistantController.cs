@@ -1810,11 +1810,11 @@ public sealed class AssistantController : IDisposable
         var phrases = PhraseExpander.ExpandProfile(usable);
         // With the command word on, phrases that only let go are also accepted without the word.
         var commandWordLeads = CommandWordOn ? phrases.Where(p => !p.Contains('{') && OnlyLetsGo(_matcher.Match(p))).ToList() : null;
-        _sapi?.SetPhrases(phrases, weight: 2, prefix: CommandWordOn ? Settings.CommandWord.Trim() : null, naturalPhrases: commandWordLeads);
+        _sapi?.SetPhrases(phrases, maxChained: 2, commandWord: CommandWordOn ? Settings.CommandWord.Trim() : null, bare: commandWordLeads);
         var whisperLangs = Settings.Whisper.Language switch { "auto" or "en" or "" => new HashSet<string>(), var other => new HashSet<string> { other } };
         var wPhrases = PhraseExpander.ExpandProfile(usable, whisperLangs).ToList();
         if (CommandWordOn) wPhrases.Insert(0, Settings.CommandWord.Trim());      // the command word itself goes first
-        _whisper?.SetPhrases(wPhrases, weight: 3);
+        _whisper?.SetPhrases(wPhrases, maxChained: 3);
         RebuildFuzzy();
     }
 
