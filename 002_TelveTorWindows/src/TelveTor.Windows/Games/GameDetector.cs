@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace TelveTor.Windows.Games;
+
+/// <summary>The window in front and the program it belongs to. ProcessName is without ".exe",
+/// as profiles list their games.</summary>
+public sealed record ForegroundApp(nint Window, int ProcessId, string ProcessName, string WindowTitle);
+
+/// <summary>
+/// Watches which window is in front, so the profile can follow the game the player switches to.
+/// Polled rather than hooked: a foreground hook needs a message loop on its thread, and a few
+/// checks a second are cheap.
+/// </summary>
+public sealed class GameDetector(int intervalMs) : IDisposable
+{
+    private Timer? _timer;
+    private int _busy;
+
+    /// <summary>Raised on a timer thread when another window or program comes to the front.</summary>
+    public event Action<ForegroundApp>? Changed;
+
+    public ForegroundApp? Current { get; private set; }
+
+    public void Start() => _timer ??= new Timer(_ => Poll(), null, 0, intervalMs);
+
+    public static nint ForegroundWindow() => GetForegroundWindow();
+
+    public static int ProcessIdOf(nint window)
+    {
+        GetWindowThreadProcessId(window, out var pid);
+        return (int)pid;
+    }
+
+    private void Poll()
+    {
+        // A slow profile switch must not pile up checks behind it.
+        if (Interlocked.Exchange(ref _busy, 1) is 1) return;
+        try
+        {
+            var window = GetForegroundWindow();
+            if (window == 0) return;                       // nothing in front for a moment (during a switch)
+            var pid = ProcessIdOf(window);
+            if (Current is { } last && last.Window == window && last.ProcessId == pid) return;
+            string name;
+            try
+            {
+                using var process = Process.GetProcessById(pid);
+                name = process.ProcessName;
+            }
+            catch (ArgumentException)
+            {
+                return;                                    // gone already
+            }
+            var title = new StringBuilder(256);
+            GetWindowText(window, title, title.Capacity);
+            var app = new ForegroundApp(window, pid, name, title.ToString());
+            Current = app;
+            Changed?.Invoke(app);
+        }
+        finally
+        {
+            Volatile.Write(ref _busy, 0);
+        }
+    }
+
+    public void Dispose() => _timer?.Dispose();
+
+    [DllImport("user32.dll")]
+    private static extern nint GetForegroundWindow();
+
+    [DllImport("user32.dll")]
+    private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern int GetWindowText(nint hwnd, StringBuilder text, int max);
+}
