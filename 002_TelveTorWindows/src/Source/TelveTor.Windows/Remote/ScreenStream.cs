@@ -17,7 +17,7 @@ public sealed class ScreenStream : IDisposable
   /// <summary>True while a requested frame is not ready yet.</summary>
   public bool Pending { get; private set; }
 
-  DuplicationCapture _dup;
+  DuplicationCapture? _dup;
   bool? _duplication;
   const uint SRCCOPY = 0x00CC0020;
   const int HALFTONE = 4, COLORONCOLOR = 3;
@@ -72,7 +72,7 @@ public sealed class ScreenStream : IDisposable
 
   /// <summary>Captures the area scaled down to at most maxWidth. When the
   /// fingerprint equals previous, the picture comes back without JPEG data.</summary>
-  public Picture Capture(ScreenRect area, int maxWidth, int quality, ulong previous = 0)
+  public Picture? Capture(ScreenRect area, int maxWidth, int quality, ulong previous = 0)
   {
     Pending = false;
     if (area.IsEmpty) return null;
@@ -137,7 +137,7 @@ public sealed class ScreenStream : IDisposable
   /// <summary>(captures, skipped, returns, timeouts) and resets them.</summary>
   public (int captures, int skipped, int returns, int timeouts) TakeDuplicationCounts() => _dup?.TakeCounts() ?? default;
   /// <summary>Why desktop duplication is not being used, if it fell back to GDI.</summary>
-  public string FallbackReason { get; private set; }
+  public string? FallbackReason { get; private set; }
 
   bool Ensure(nint screen, int w, int h)
   {
