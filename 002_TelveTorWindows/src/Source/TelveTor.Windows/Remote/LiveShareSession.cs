@@ -94,11 +94,11 @@ public sealed class LiveShareSession : IAsyncDisposable
         var wait = TimeSpan.FromSeconds(1);
         while (!ct.IsCancellationRequested && State != LiveShareState.Locked)
         {
+            var ws = new ClientWebSocket();
+            var socket = _socket = new LiveSocket(ws);
             try
             {
-                var ws = new ClientWebSocket();
                 await ws.ConnectAsync(SocketUri(_o.Relay), ct);
-                using var socket = _socket = new LiveSocket(ws);
                 await socket.SendAsync(new LiveMessage(Msg.Hello) { Role = "tester", Tester = _o.Identity }, ct);
                 wait = TimeSpan.FromSeconds(1);
                 // The tester is sent no pictures, so binary frames are refused.
@@ -124,6 +124,7 @@ public sealed class LiveShareSession : IAsyncDisposable
             {
                 _socket = null;
                 StopViewing();
+                socket.Dispose();
             }
             if (ct.IsCancellationRequested || State == LiveShareState.Locked)
             {
@@ -288,12 +289,12 @@ public sealed class LiveShareSession : IAsyncDisposable
                 await Task.Delay(FrameMs, ct);
             }
         }
-        catch (OperationCanceledException)
-        {
-        }
         catch (Exception e)
         {
-            Log?.Invoke("Live view: the screen picture stopped (" + e.Message + ")");
+            if (!ct.IsCancellationRequested)
+            {
+                Log?.Invoke("Live view: the screen picture stopped (" + e.Message + ")");
+            }
         }
     }
 
