@@ -1,9 +1,8 @@
 using System.Net.WebSockets;
 using System.Text;
-using TelveTor.Core.Output;
 using TelveTor.Remote;
 using TelveTor.Stubs.Relay;
-using TelveTor.Tests.Core;
+using TelveTor.Windows.Input;
 using TelveTor.Windows.Remote;
 
 namespace TelveTor.Tests.Remote;
@@ -59,7 +58,7 @@ public sealed class LiveShareTests : IAsyncLifetime
         Identity = Player,
         TrustedViewerKeys = [_helper.PublicKey],
         Area = () => new ScreenRect(0, 0, 1920, 1080),
-        Output = new RecordingOutput(OutputKind.Keyboard),
+        Output = new KeyboardMouseOutput(),
     });
 
     private static async Task UntilAsync(Func<bool> done)

@@ -208,6 +208,14 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
     /// <see cref="InputSent"/>: it runs many times a second.</summary>
     public static void MoveRelative(int dx, int dy) => Send(Mouse(dx, dy, MOUSEEVENTF_MOVE, 0));
 
+    /// <summary>Puts the pointer on a screen pixel, for the live-help helper, who points at the
+    /// shared monitor rather than at the game window.</summary>
+    public static void MoveToScreen(int x, int y)
+    {
+        SetCursorPos(x, y);
+        InputSent?.Invoke($"pointer to screen {x},{y}");
+    }
+
     private static IReadOnlyList<KeyCode> Known(string name) =>
         Codes(name) ?? throw new InvalidOperationException($"'{name}' isn't a key or mouse button");
 

@@ -1,5 +1,5 @@
-using TelveTor.Core.Output;
 using TelveTor.Remote;
+using TelveTor.Windows.Input;
 
 namespace TelveTor.Windows.Remote;
 
@@ -19,5 +19,5 @@ public sealed class LiveShareOptions
     public required Func<ScreenRect> Area { get; init; }
 
     /// <summary>Where the helper's keys and mouse go, when the player allows control.</summary>
-    public required IControlOutput Output { get; init; }
+    public required KeyboardMouseOutput Output { get; init; }
 }

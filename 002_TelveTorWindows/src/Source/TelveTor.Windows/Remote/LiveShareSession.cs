@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading.Channels;
 using TelveTor.Core.Model;
 using TelveTor.Remote;
+using TelveTor.Windows.Input;
 
 namespace TelveTor.Windows.Remote;
 
@@ -261,8 +262,22 @@ public sealed class LiveShareSession : IAsyncDisposable
                 case Msg.Key:
                     await output.ReleaseAsync(new Control(null, m.Key));
                     break;
-                default:
-                    throw new NotSupportedException($"mouse input isn't applied yet ({m.Action})");
+                case Msg.Mouse:
+                    if (m is { X: { } x, Y: { } y })
+                    {
+                        var area = _o.Area();
+                        KeyboardMouseOutput.MoveToScreen(area.X + (int)Math.Round(x * (area.Width - 1)),
+                            area.Y + (int)Math.Round(y * (area.Height - 1)));
+                    }
+                    var button = new Control(null, m.Button ?? "MouseLeft");
+                    await (m.Action switch
+                    {
+                        "down" => output.PressAsync(button, _stop.Token),
+                        "up" => output.ReleaseAsync(button),
+                        "wheel" => output.LookAsync(0, 0, m.Delta ?? 0, 0, _stop.Token),
+                        _ => Task.CompletedTask,
+                    });
+                    break;
             }
             await SendAsync(socket, new LiveMessage(Msg.Ack));
         }
