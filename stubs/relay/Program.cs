@@ -6,10 +6,4 @@ using TelveTor.Stubs.Relay;
 var folder = args.Length > 1 ? args[1] : "reports";
 await using var relay = await LiveRelay.StartAsync(args.Length > 0 ? args[0] : "http://127.0.0.1:5280", folder);
 Console.WriteLine($"Relay stand-in on {relay.Address}, reports in {Path.GetFullPath(folder)}. Ctrl+C stops it.");
-var stopped = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) =>
-{
-    e.Cancel = true;
-    stopped.TrySetResult();
-};
-await stopped.Task;
+await relay.WaitForShutdownAsync();
