@@ -257,10 +257,10 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
         return (x, y);
     }
 
-    private static (POINT Origin, int Width, int Height)? ClientArea(nint window)
+    private static (Native.POINT Origin, int Width, int Height)? ClientArea(nint window)
     {
         if (window == 0 || !GetClientRect(window, out var rect) || rect.Right <= 0 || rect.Bottom <= 0) return null;
-        var origin = new POINT();
+        var origin = new Native.POINT();
         return ClientToScreen(window, ref origin) ? (origin, rect.Right, rect.Bottom) : null;
     }
 
@@ -328,16 +328,16 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
     private static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll")]
-    private static extern bool GetCursorPos(out POINT point);
+    private static extern bool GetCursorPos(out Native.POINT point);
 
     [DllImport("user32.dll")]
     private static extern bool SetCursorPos(int x, int y);
 
     [DllImport("user32.dll")]
-    private static extern bool GetClientRect(nint hwnd, out RECT rect);
+    private static extern bool GetClientRect(nint hwnd, out Native.RECT rect);
 
     [DllImport("user32.dll")]
-    private static extern bool ClientToScreen(nint hwnd, ref POINT point);
+    private static extern bool ClientToScreen(nint hwnd, ref Native.POINT point);
 
     private struct INPUT
     {
@@ -372,18 +372,4 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
         public nint dwExtraInfo;
     }
 #pragma warning restore CS0649
-
-    private struct POINT
-    {
-        public int X;
-        public int Y;
-    }
-
-    private struct RECT
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
 }

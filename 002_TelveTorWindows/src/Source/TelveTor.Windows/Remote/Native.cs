@@ -1,8 +1,8 @@
 using System.Runtime.InteropServices;
 
-namespace TelveTor.Windows.Remote;
+namespace TelveTor.Windows;
 
-/// <summary>Win32 structures and calls the screen-sharing classes share.</summary>
+/// <summary>Win32 structures and calls that more than one of the Windows classes use.</summary>
 internal static class Native
 {
     /// <summary>Sequential: it sits inside structures marshalled to user32 (CURSORINFO).</summary>
