@@ -7,18 +7,33 @@ namespace TelveTor.Tests.Audio;
 public sealed class VoicePlayerTests
 {
     [Fact]
-    public void A_recorded_line_is_found_by_its_text_and_one_without_a_file_is_left_to_the_synthesizer()
+    public void A_line_is_played_from_the_first_folder_that_has_it_and_one_without_a_file_is_left_to_the_synthesizer()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        var mine = Directory.CreateTempSubdirectory().FullName;
+        var shipped = Directory.CreateTempSubdirectory().FullName;
         try
         {
-            using (var file = new WaveFileWriter(Path.Combine(dir, VoiceLines.FileName("Paused")), new WaveFormat(16000, 16, 1)))
-                file.Write(new byte[16000], 0, 16000);   // half a second
-            var player = new VoicePlayer(Path.Combine(dir, "missing"), dir);
-            using (var line = player.Open("Paused"))
+            Record(mine, "Paused", 16000);          // the player's own recording, half a second
+            Record(shipped, "Paused", 8000);
+            Record(shipped, "Resumed", 8000);
+            var player = new VoicePlayer(mine, shipped);
+            using (var line = player.Open("  PAUSED "))
                 Assert.Equal(0.5, line!.TotalTime.TotalSeconds, 3);
-            Assert.Null(player.TryPlay("Resumed"));
+            using (var line = player.Open("Resumed"))
+                Assert.Equal(0.25, line!.TotalTime.TotalSeconds, 3);
+            Assert.Null(player.Open("All done. I know your voice now."));
+            Assert.Null(player.TryPlay("All done. I know your voice now."));
         }
-        finally { Directory.Delete(dir, true); }
+        finally
+        {
+            Directory.Delete(mine, true);
+            Directory.Delete(shipped, true);
+        }
+    }
+
+    private static void Record(string folder, string text, int bytes)
+    {
+        using var file = new WaveFileWriter(Path.Combine(folder, VoiceLines.FileName(text)), new WaveFormat(16000, 16, 1));
+        file.Write(new byte[bytes], 0, bytes);
     }
 }

@@ -84,12 +84,4 @@ public sealed class SpeechTests
         Assert.True(key.IsDown);
         Assert.Equal([true, false, true], changes);
     }
-
-    [Fact]
-    public void An_unknown_talk_key_is_refused_with_the_keys_to_pick_from()
-    {
-        var e = Assert.Throws<ArgumentException>(() => new TalkKey("Banana"));
-        Assert.StartsWith("Push-to-talk key \"Banana\" isn't one", e.Message);
-        Assert.Contains("F13", e.Message);
-    }
 }

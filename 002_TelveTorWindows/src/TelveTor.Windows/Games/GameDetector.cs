@@ -49,7 +49,7 @@ public sealed class GameDetector(int intervalMs) : IDisposable
                 using var process = Process.GetProcessById(pid);
                 name = process.ProcessName;
             }
-            catch (ArgumentException)
+            catch (Exception e) when (e is ArgumentException or InvalidOperationException)
             {
                 return;                                    // gone already
             }
@@ -58,6 +58,10 @@ public sealed class GameDetector(int intervalMs) : IDisposable
             var app = new ForegroundApp(window, pid, name, title.ToString());
             Current = app;
             Changed?.Invoke(app);
+        }
+        catch
+        {
+            // On a timer thread an escaping error would end the app; the next poll tries again.
         }
         finally
         {

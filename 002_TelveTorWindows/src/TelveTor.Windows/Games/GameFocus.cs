@@ -23,9 +23,9 @@ public static class GameFocus
     public static bool BringToFront(nint window)
     {
         if (IsIconic(window)) ShowWindow(window, SW_RESTORE);
-        if (GetForegroundWindow() == window) return true;
+        if (GameDetector.ForegroundWindow() == window) return true;
 
-        var front = GetWindowThreadProcessId(GetForegroundWindow(), out _);
+        var front = GetWindowThreadProcessId(GameDetector.ForegroundWindow(), out _);
         var self = GetCurrentThreadId();
         var attached = front != 0 && front != self && AttachThreadInput(self, front, true);
         try
@@ -37,13 +37,13 @@ public static class GameFocus
         {
             if (attached) AttachThreadInput(self, front, false);
         }
-        if (GetForegroundWindow() != window)
+        if (GameDetector.ForegroundWindow() != window)
         {
             keybd_event(VK_MENU, 0, 0, 0);
             keybd_event(VK_MENU, 0, KEYEVENTF_KEYUP, 0);
             SetForegroundWindow(window);
         }
-        return GetForegroundWindow() == window;
+        return GameDetector.ForegroundWindow() == window;
     }
 
     private const int SW_RESTORE = 9;
@@ -61,9 +61,6 @@ public static class GameFocus
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(nint hwnd, int command);
-
-    [DllImport("user32.dll")]
-    private static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint hwnd);

@@ -31,6 +31,7 @@ public sealed class TalkKey : IDisposable
     private const int KeptPresses = 32;
     private readonly int _vk;
     private readonly Timer? _poll;
+    private int _busy;
     private readonly List<(long Down, long Up)> _presses = [];   // Up = long.MaxValue while held
 
     [DllImport("user32.dll")]
@@ -45,7 +46,26 @@ public sealed class TalkKey : IDisposable
         // Polled rather than hooked: a hook on a busy game's input thread can be dropped by Windows, and
         // polling sees the mouse buttons too. Only Windows has the key state to poll.
         if (OperatingSystem.IsWindows())
-            _poll = new Timer(_ => Set((GetAsyncKeyState(_vk) & 0x8000) != 0, Environment.TickCount64), null, 0, 10);
+            _poll = new Timer(_ => Poll(), null, 0, 10);
+    }
+
+    /// <summary>One read of the key. A read still running (a slow Changed handler) is not overtaken, so a
+    /// press and its release are reported in order.</summary>
+    private void Poll()
+    {
+        if (Interlocked.Exchange(ref _busy, 1) is 1) return;
+        try
+        {
+            Set((GetAsyncKeyState(_vk) & 0x8000) != 0, Environment.TickCount64);
+        }
+        catch
+        {
+            // On a timer thread an escaping error would end the app; the next read tries again.
+        }
+        finally
+        {
+            Volatile.Write(ref _busy, 0);
+        }
     }
 
     public string Key { get; }

@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
 using TelveTor.Core.Diagnostics;
-
-[assembly: InternalsVisibleTo("TelveTor.Tests")]
 
 namespace TelveTor.Windows.Network;
 
@@ -128,7 +125,9 @@ public sealed class NetworkMonitor : IDisposable
             if (target.Kind == ProbeKind.Http)
             {
                 var clock = Stopwatch.StartNew();
-                using var response = await Http.GetAsync(target.Address, HttpCompletionOption.ResponseHeadersRead);
+                // HEAD: timed each round, so the feed itself must not be downloaded each time.
+                using var request = new HttpRequestMessage(HttpMethod.Head, target.Address);
+                using var response = await Http.SendAsync(request);
                 ms = clock.Elapsed.TotalMilliseconds;
                 // Any answer means the server is up; a missing feed is worth saying.
                 detail = response.IsSuccessStatusCode ? "online" : $"online, answers HTTP {(int)response.StatusCode}";

@@ -19,6 +19,9 @@ public sealed class SpeakerCheck
     private const int FrameShift = 160;    // 10 ms
     private const int FftSize = 512;
     private const int MelBins = 80;
+    /// <summary>The floor under a band's energy before its log, as speaker models are trained with: silence that
+    /// is exactly zero must not sink its band's mean.</summary>
+    private const double FloatEpsilon = 1.1920929e-7;
     private const int MinFrames = 50;      // half a second: less says little about a voice
 
     private static readonly double[] Window = Enumerable.Range(0, FrameLength)
@@ -135,7 +138,7 @@ public sealed class SpeakerCheck
                 double energy = 0;
                 for (var k = 0; k < FftSize / 2; k++)
                     if (MelWeights[m][k] > 0) energy += MelWeights[m][k] * (spectrum[k].Real * spectrum[k].Real + spectrum[k].Imaginary * spectrum[k].Imaginary);
-                features[t * MelBins + m] = (float)Math.Log(Math.Max(energy, double.Epsilon));
+                features[t * MelBins + m] = (float)Math.Log(Math.Max(energy, FloatEpsilon));
             }
         }
         for (var m = 0; m < MelBins; m++)

@@ -107,7 +107,7 @@ public sealed class Updater(Func<string> feedUrl)
             if (!response.IsSuccessStatusCode)
                 return Result(UpdateState.Failed, $"The update server has no release feed (HTTP {(int)response.StatusCode})", null, latency);
             feed = await response.Content.ReadAsByteArrayAsync();
-            using var signed = await Http.GetAsync(feedUri + FeedSignature.Extension);
+            using var signed = await Http.GetAsync(feedUri.AbsoluteUri + FeedSignature.Extension);
             signature = signed.IsSuccessStatusCode ? await signed.Content.ReadAsByteArrayAsync() : null;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
@@ -124,7 +124,9 @@ public sealed class Updater(Func<string> feedUrl)
         if (UpdateFeed.Parse(json) is not { } latest)
             return Result(UpdateState.Failed, "The update feed lists no release", null, latency);
 
-        var current = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
+        // An installed copy is the version Velopack installed, which is what it compares the feed with.
+        var current = CanInstall && Manager!.CurrentVersion is { } installed ? new Version(installed.Major, installed.Minor, installed.Patch)
+            : Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
         if (!UpdateFeed.IsNewer(latest.Version, current))
             return UpdateFeed.IsNewer(current, latest.Version)
                 ? Result(UpdateState.Preview, $"This build ({current.ToString(3)}) is newer than the latest release ({latest.Version.ToString(3)})", latest, latency)

@@ -84,10 +84,17 @@ public sealed class MicrophoneHub : IDisposable
         lock (_lock)
         {
             _useDefault = true;
-            if (!_running) return;
-            Close();
-            Open();
+            if (_running) Reopen();
         }
+    }
+
+    /// <summary>Closes the capture and opens it again. Called from timers and device events, so a
+    /// failure is reported rather than thrown.</summary>
+    private void Reopen()
+    {
+        Close();
+        try { Open(); }
+        catch (Exception ex) { Status?.Invoke("⚠ No microphone to listen to: " + ex.Message); }
     }
 
     /// <summary>Samples fed in as if the microphone had heard them.</summary>
@@ -116,7 +123,8 @@ public sealed class MicrophoneHub : IDisposable
         var capture = new WasapiRecorderBuilder().WithDevice(device).WithFormat(Format).WithBufferLength(50).Build();
         capture.DataAvailable += OnData;
         capture.RecordingStopped += OnStopped;
-        capture.StartRecording();
+        try { capture.StartRecording(); }
+        catch { capture.Dispose(); throw; }
         _capture = capture;
         DeviceName = device.FriendlyName;
         Status?.Invoke("Microphone: " + DeviceName);
@@ -138,8 +146,8 @@ public sealed class MicrophoneHub : IDisposable
             ? new short[data.Length / 2]
             : System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(data).ToArray());
 
-    // A device that is unplugged or disabled stops the capture with an error: carry on with the
-    // default after a moment, so speech keeps working.
+    // A device that is unplugged or disabled stops the capture with an error: open it again after a
+    // moment, or the default when it is gone, so speech keeps working.
     private void OnStopped(object? sender, StoppedEventArgs e)
     {
         if (e.Exception is null) return;
@@ -148,11 +156,7 @@ public sealed class MicrophoneHub : IDisposable
         {
             lock (_lock)
             {
-                if (!_running || !ReferenceEquals(sender, _capture)) return;
-                Close();
-                _useDefault = true;
-                try { Open(); }
-                catch (Exception ex) { Status?.Invoke("⚠ No microphone to listen to: " + ex.Message); }
+                if (_running && ReferenceEquals(sender, _capture)) Reopen();   // the default, if the chosen one is gone
             }
         });
     }

@@ -15,8 +15,8 @@ public sealed class VoicePlayer
     private WaveFileReader? _reader;
 
     public VoicePlayer() : this(
-        Path.Combine(AppContext.BaseDirectory, "voice"),
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelveTor", "voice"))
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelveTor", "voice"),
+        Path.Combine(AppContext.BaseDirectory, "voice"))
     {
     }
 
@@ -31,11 +31,12 @@ public sealed class VoicePlayer
         lock (_lock)
         {
             WaveFileReader? reader = null;
+            WaveOut? output = null;
             try
             {
                 if ((reader = Open(text)) is null) return null;
                 StopPlaying();
-                var output = new WaveOut();
+                output = new WaveOut();
                 output.Init(reader);
                 // A line cut off by the next one is already disposed, and its stop must not wait on the lock.
                 output.PlaybackStopped += (_, _) =>
@@ -44,13 +45,14 @@ public sealed class VoicePlayer
                     lock (_lock)
                         if (ReferenceEquals(output, _output)) StopPlaying();
                 };
-                (_output, _reader) = (output, reader);
                 output.Play();
+                (_output, _reader) = (output, reader);
                 return reader.TotalTime;
             }
             catch (Exception)
             {
-                reader?.Dispose();   // a broken file or no audio device: the synthesizer gets its turn
+                output?.Dispose();   // a broken file or no audio device: the synthesizer gets its turn
+                reader?.Dispose();
                 return null;
             }
         }
