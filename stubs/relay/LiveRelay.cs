@@ -95,7 +95,7 @@ public sealed class LiveRelay : IAsyncDisposable
                 {
                     if (me.Tester is not null && me.Other is { } viewer)
                     {
-                        await viewer.Socket.SendBinaryAsync(frame.Data);
+                        await TrySendRawAsync(viewer, frame.Data, WebSocketMessageType.Binary);
                     }
                 }
                 else if (LiveProtocol.Parse(frame.Data) is { } m)
@@ -171,7 +171,7 @@ public sealed class LiveRelay : IAsyncDisposable
                 me.Watching |= m.Type == Msg.Watching;
                 if (me.Other is { } peer && (me.Tester is not null || me.Key is not null))
                 {
-                    await peer.Socket.SendRawAsync(raw, WebSocketMessageType.Text);
+                    await TrySendRawAsync(peer, raw, WebSocketMessageType.Text);
                 }
                 break;
         }
@@ -211,13 +211,17 @@ public sealed class LiveRelay : IAsyncDisposable
         return other;
     }
 
-    private static async Task TrySendAsync(Peer? to, LiveMessage m)
+    private static Task TrySendAsync(Peer? to, LiveMessage m) =>
+        TrySendRawAsync(to, System.Text.Encoding.UTF8.GetBytes(LiveProtocol.Serialize(m)), WebSocketMessageType.Text);
+
+    /// <summary>A peer that has just gone takes nothing: the sender's own connection carries on.</summary>
+    private static async Task TrySendRawAsync(Peer? to, byte[] data, WebSocketMessageType type)
     {
         try
         {
             if (to is not null)
             {
-                await to.Socket.SendAsync(m);
+                await to.Socket.SendRawAsync(data, type);
             }
         }
         catch (Exception e) when (e is WebSocketException or ObjectDisposedException or IOException)

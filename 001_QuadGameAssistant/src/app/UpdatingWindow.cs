@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using TelveTor.App.Theme;
 
 namespace TelveTor.App;
 
@@ -39,6 +38,5 @@ public sealed class UpdatingWindow : Window
                 },
             },
         };
-        WindowTheme.Apply(this);
     }
 }

@@ -33,8 +33,16 @@ public sealed class LiveShareTests : IAsyncLifetime
         return await s.ReceiveAsync(1 << 20, cts.Token) ?? throw new InvalidOperationException("the socket closed");
     }
 
+    /// <summary>The next message; pictures, which only come where the screen can be read, are passed over.</summary>
     private static async Task<LiveMessage> NextAsync(LiveSocket s)
-        => LiveProtocol.Parse((await FrameAsync(s)).Data) ?? throw new InvalidOperationException("not a message");
+    {
+        while (true)
+        {
+            var frame = await FrameAsync(s);
+            if (frame.Type == WebSocketMessageType.Text)
+                return LiveProtocol.Parse(frame.Data) ?? throw new InvalidOperationException("not a message");
+        }
+    }
 
     /// <summary>A helper signed in at the relay with the given key; returns its socket and the nonce it signs with.</summary>
     private async Task<(LiveSocket Socket, string Nonce)> ViewerAsync(ViewerKey key)

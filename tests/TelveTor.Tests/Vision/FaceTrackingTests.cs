@@ -62,7 +62,7 @@ public sealed class FaceTrackingTests : IDisposable
         var camera = new HeadCamera(new HeadCameraSettings
             { Enabled = true, Smoothing = 1, Curve = 1, DeadZoneDegrees = 4, YawRangeDegrees = 20, MaxSpeedX = 1000 });
         var gestures = new GestureDetector { Bindings = [new GestureBinding { Gesture = "mouthOpen", Command = "fire" }] };
-        var moves = new List<(double, double)>();
+        var moves = new ConcurrentQueue<(double, double)>();
         var events = new List<string>();
         var statuses = new ConcurrentQueue<string>();
         using var ended = new ManualResetEventSlim();
@@ -79,7 +79,7 @@ public sealed class FaceTrackingTests : IDisposable
         client.Frame += f =>
         {
             camera.Update(f.Face, f.Yaw, f.Pitch);
-            moves.Add(camera.Velocity());      // what HeadMouseDriver turns into mouse moves
+            moves.Enqueue(camera.Velocity());      // what HeadMouseDriver turns into mouse moves
             gestures.Update(f.Face, f.Blend, f.TimeMs);
         };
         client.Start();

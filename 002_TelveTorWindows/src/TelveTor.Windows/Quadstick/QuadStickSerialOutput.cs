@@ -127,6 +127,11 @@ public sealed class QuadStickSerialOutput : IControlOutput, IDisposable
             new Thread(() => ReadLines(port)) { IsBackground = true, Name = "quadstick-read" }.Start();
             ConnectionChanged?.Invoke(true);
         }
+        catch (Exception)
+        {
+            // Settings no port can be opened with, or a handler's error: on a timer thread either would end the
+            // app. The next tick tries again.
+        }
         finally
         {
             Volatile.Write(ref _connecting, 0);
@@ -151,7 +156,8 @@ public sealed class QuadStickSerialOutput : IControlOutput, IDisposable
                 Lost(port);
                 return;
             }
-            Received?.Invoke(line);
+            try { Received?.Invoke(line); }
+            catch (Exception) { /* a handler's error must not end the reader, nor the app */ }
         }
     }
 
@@ -166,7 +172,8 @@ public sealed class QuadStickSerialOutput : IControlOutput, IDisposable
         // Closing a port whose device is gone can block for a long time (a yanked USB serial
         // port on Windows, a dead pseudo-terminal on Linux); it must not hold up reconnecting.
         Task.Run(() => { try { port.Dispose(); } catch { } });
-        if (!_disposed) ConnectionChanged?.Invoke(false);
+        try { if (!_disposed) ConnectionChanged?.Invoke(false); }
+        catch (Exception) { /* reached from the reader thread too, where an error would end the app */ }
     }
 
     public void Dispose()

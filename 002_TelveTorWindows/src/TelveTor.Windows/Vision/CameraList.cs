@@ -22,7 +22,9 @@ public static class CameraList
     public static IReadOnlyList<CameraInfo> List()
     {
         var cameras = new List<CameraInfo>();
-        var devices = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(SystemDeviceEnum, throwOnError: true)!)!;
+        ICreateDevEnum devices;
+        try { devices = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(SystemDeviceEnum, throwOnError: true)!)!; }
+        catch (COMException) { return cameras; }   // no DirectShow (an N edition of Windows): no cameras to offer
         try
         {
             var category = VideoInputDeviceCategory;

@@ -31,6 +31,8 @@ public sealed class LiveShareSession : IAsyncDisposable
     private Task _run = Task.CompletedTask;
     private int _wrongCodes;
     private bool _control;
+    // What the helper pressed and hasn't let go of: released when the helper goes, or loses control.
+    private readonly HashSet<string> _helperHeld = new(StringComparer.OrdinalIgnoreCase);
 
     public LiveShareSession(LiveShareOptions options)
     {
@@ -61,6 +63,10 @@ public sealed class LiveShareSession : IAsyncDisposable
         {
             _control = value;
             Changed?.Invoke();
+            if (!value)
+            {
+                _ = LetGoOfHelperKeysAsync();
+            }
             if (State == LiveShareState.Connected)
             {
                 _ = SendAsync(_socket, StateMessage());
@@ -86,7 +92,7 @@ public sealed class LiveShareSession : IAsyncDisposable
         }
         Set(LiveShareState.Connecting);
         _run = Task.Run(RunAsync);
-        _ = PumpLogsAsync(_stop.Token);
+        _ = Task.Run(() => PumpLogsAsync(_stop.Token));
     }
 
     private async Task RunAsync()
@@ -218,7 +224,8 @@ public sealed class LiveShareSession : IAsyncDisposable
         Log?.Invoke("Live view: the helper is watching");
         await SendAsync(socket, new LiveMessage(Msg.Watching));
         await SendAsync(socket, StateMessage());
-        _ = StreamAsync(socket, _viewing.Token);
+        var viewing = _viewing.Token;
+        _ = Task.Run(() => StreamAsync(socket, viewing));
     }
 
     private LiveMessage StateMessage()
@@ -252,15 +259,18 @@ public sealed class LiveShareSession : IAsyncDisposable
             {
                 case Msg.Release:
                     await output.ReleaseAllAsync();
+                    lock (_helperHeld) _helperHeld.Clear();
                     break;
                 case Msg.Text:
                     await output.TypeTextAsync(m.Text ?? "", 0, _stop.Token);
                     break;
                 case Msg.Key when m.Down == true:
                     await output.PressAsync(new Control(null, m.Key), _stop.Token);
+                    HelperHolds(m.Key, true);
                     break;
                 case Msg.Key:
                     await output.ReleaseAsync(new Control(null, m.Key));
+                    HelperHolds(m.Key, false);
                     break;
                 case Msg.Mouse:
                     if (m is { X: { } x, Y: { } y })
@@ -269,14 +279,21 @@ public sealed class LiveShareSession : IAsyncDisposable
                         KeyboardMouseOutput.MoveToScreen(area.X + (int)Math.Round(x * (area.Width - 1)),
                             area.Y + (int)Math.Round(y * (area.Height - 1)));
                     }
-                    var button = new Control(null, m.Button ?? "MouseLeft");
-                    await (m.Action switch
+                    var button = m.Button ?? "MouseLeft";
+                    switch (m.Action)
                     {
-                        "down" => output.PressAsync(button, _stop.Token),
-                        "up" => output.ReleaseAsync(button),
-                        "wheel" => output.LookAsync(0, 0, m.Delta ?? 0, 0, _stop.Token),
-                        _ => Task.CompletedTask,
-                    });
+                        case "down":
+                            await output.PressAsync(new Control(null, button), _stop.Token);
+                            HelperHolds(button, true);
+                            break;
+                        case "up":
+                            await output.ReleaseAsync(new Control(null, button));
+                            HelperHolds(button, false);
+                            break;
+                        case "wheel":
+                            await output.LookAsync(0, 0, m.Delta ?? 0, 0, _stop.Token);
+                            break;
+                    }
                     break;
             }
             await SendAsync(socket, new LiveMessage(Msg.Ack));
@@ -284,6 +301,39 @@ public sealed class LiveShareSession : IAsyncDisposable
         catch (Exception e)
         {
             await SendAsync(socket, new LiveMessage(Msg.Rejected) { Text = e.Message });
+        }
+    }
+
+    private void HelperHolds(string? name, bool down)
+    {
+        lock (_helperHeld)
+        {
+            if (name is null) return;
+            if (down) _helperHeld.Add(name);
+            else _helperHeld.Remove(name);
+        }
+    }
+
+    /// <summary>Lets go of what the helper pressed and left down: a player who can't use their hands can't lift a
+    /// stuck key or button themselves.</summary>
+    private async Task LetGoOfHelperKeysAsync()
+    {
+        string[] held;
+        lock (_helperHeld)
+        {
+            held = [.. _helperHeld];
+            _helperHeld.Clear();
+        }
+        foreach (var name in held)
+        {
+            try
+            {
+                await _o.Output.ReleaseAsync(new Control(null, name)).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                Log?.Invoke($"Live view: couldn't let go of {name}: {e.Message}");
+            }
         }
     }
 
@@ -337,7 +387,7 @@ public sealed class LiveShareSession : IAsyncDisposable
         {
             if (socket is not null)
             {
-                await socket.SendAsync(m);
+                await socket.SendAsync(m).ConfigureAwait(false);
             }
         }
         catch (Exception e) when (e is WebSocketException or ObjectDisposedException or IOException or OperationCanceledException)
@@ -345,7 +395,11 @@ public sealed class LiveShareSession : IAsyncDisposable
         }
     }
 
-    private void StopViewing() => Interlocked.Exchange(ref _viewing, null)?.Cancel();
+    private void StopViewing()
+    {
+        Interlocked.Exchange(ref _viewing, null)?.Cancel();
+        _ = LetGoOfHelperKeysAsync();
+    }
 
     private void Set(LiveShareState state)
     {
@@ -363,17 +417,18 @@ public sealed class LiveShareSession : IAsyncDisposable
         Path = relay.AbsolutePath.TrimEnd('/') + "/live",
     }.Uri;
 
-    /// <summary>Tells the helper the sharing ended and closes the socket, then stops for good.</summary>
+    /// <summary>Tells the helper the sharing ended and closes the socket, then stops for good. Nothing here waits
+    /// for the caller's thread, which may be blocked waiting for this.</summary>
     public async ValueTask DisposeAsync()
     {
         StopViewing();
         if (_socket is { } socket)
         {
-            await SendAsync(socket, new LiveMessage(Msg.Ended));
-            await socket.CloseAsync();
+            await SendAsync(socket, new LiveMessage(Msg.Ended)).ConfigureAwait(false);
+            await socket.CloseAsync().ConfigureAwait(false);
         }
         _stop.Cancel();
-        await _run;
+        await _run.ConfigureAwait(false);
         Set(LiveShareState.Off);
     }
 }
