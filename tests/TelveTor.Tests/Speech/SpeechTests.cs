@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Reflection;
+using TelveTor.Core.Parsing;
+using TelveTor.Core.Profiles;
 using TelveTor.Windows.Audio;
 using TelveTor.Windows.Input;
 using TelveTor.Windows.Speech;
@@ -50,11 +53,48 @@ public sealed class SpeechTests
     }
 
     [Fact]
-    public void A_missing_Whisper_model_stops_it_with_a_message_naming_the_file()
+    public void A_quiet_microphone_reads_at_least_one_and_only_digital_silence_reads_zero()
+    {
+        using var hub = new MicrophoneHub(null);
+        var levels = new List<int>();
+        hub.Level += levels.Add;
+        Feed(hub, 30, amplitude: 200);   // about -44 dBFS: a live microphone in a quiet room
+        Feed(hub, 30);
+        Assert.Equal([1, 0], levels);
+    }
+
+    [Fact]
+    public void Whispers_prompt_reaches_every_bundled_command_before_the_hold_and_release_forms()
+    {
+        var store = new ProfileStore(Path.Combine(AppContext.BaseDirectory, "profiles"));
+        store.Load();
+        var commands = store.Effective(null).Commands;
+        using var whisper = new WhisperRecognizer(new WhisperSettings(), model: null);
+        whisper.SetPhrases(PhraseExpander.ExpandProfile(commands));
+
+        var prompt = (string)typeof(WhisperRecognizer).GetField("_prompt", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(whisper)!;
+        var said = prompt.Split(", ");
+        Assert.All(commands, c => Assert.Contains(c.Phrase.Replace(" {n}", ""), said));
+    }
+
+    [Fact]
+    public void A_missing_or_broken_Whisper_model_stops_it_with_a_message_naming_the_file()
     {
         var path = Path.Combine(Path.GetTempPath(), "no-such-folder", "ggml-base-q5_1.bin");
         var e = Assert.ThrowsAny<Exception>(() => new WhisperRecognizer(new WhisperSettings { ModelPath = path }));
         Assert.Equal("no speech model at " + path, e.Message);
+
+        var broken = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(broken, "not a model");
+            e = Assert.ThrowsAny<Exception>(() => new WhisperRecognizer(new WhisperSettings { ModelPath = broken }));
+            Assert.Equal($"the speech model {Path.GetFileName(broken)} couldn't be loaded: Failed to load the whisper model.", e.Message);
+        }
+        finally
+        {
+            File.Delete(broken);
+        }
     }
 
     [Fact]

@@ -42,6 +42,7 @@ public sealed class AssistantController : IDisposable
     private readonly QuadStickSerialOutput _quadStick;
     private readonly KeyboardMouseOutput _keyboard = new();
     private readonly ActionEngine _engine;
+    private readonly ActionEngine _tryEngine;   // Try in the command editor: Release All, "stop" and quitting end it too
     private CommandMatcher _matcher;
     private Profile? _gameProfile;
     private readonly FaceTrackingClient _face;
@@ -96,6 +97,8 @@ public sealed class AssistantController : IDisposable
         _engine.ScreenReadingWorks = () => InventoryVisionWorks;
         _engine.TeachItem = TeachItemAsync;
         _engine.Spoken += Say;
+        _tryEngine = new ActionEngine([_quadStick, _keyboard], initial);
+        _tryEngine.Log += m => Log?.Invoke(m);
         _items = LoadItems();
         _matcher = new CommandMatcher(WithBuiltIns(initial.Commands));
         ResolveCamera();
@@ -1323,8 +1326,16 @@ public sealed class AssistantController : IDisposable
         StatusChanged?.Invoke();
     }
 
-    /// <summary>Release everything the assistant is holding.</summary>
-    public Task ReleaseAllAsync() => _engine.StopAllAsync(sweep: true);
+    /// <summary>Release everything the assistant is holding, and whatever Try in the command editor started.</summary>
+    public Task ReleaseAllAsync() => Task.WhenAll(_engine.StopAllAsync(sweep: true), _tryEngine.StopAllAsync());
+
+    /// <summary>Acts on what was heard or typed; "stop" also ends what Try in the command editor started.</summary>
+    private Task ExecuteAsync(IReadOnlyList<CommandMatch> matches)
+    {
+        if (matches.Any(m => m.Kind == MatchKind.StopAll))
+            _ = _tryEngine.StopAllAsync();
+        return _engine.ExecuteAsync(matches);
+    }
 
     // ---- Commands injected from outside ---------------------------------------------
 
@@ -1336,7 +1347,7 @@ public sealed class AssistantController : IDisposable
         Heard?.Invoke(new SpeechResult(text, 1.0, 0, 0, DateTime.Now), matches, accepted);
         if (!accepted)
             return false;
-        await _engine.ExecuteAsync(matches);
+        await ExecuteAsync(matches);
         return true;
     }
 
@@ -1348,9 +1359,8 @@ public sealed class AssistantController : IDisposable
         Heard?.Invoke(new SpeechResult(text, 1.0, 0, 0, DateTime.Now), matches, matches.Count > 0);
         if (matches.Count == 0)
             return false;
-        var engine = new ActionEngine([_quadStick, _keyboard], effective);
-        engine.Log += m => Log?.Invoke(m);
-        await engine.ExecuteAsync(matches);
+        _tryEngine.Profile = effective;
+        await _tryEngine.ExecuteAsync(matches);
         return true;
     }
 
@@ -1451,7 +1461,7 @@ public sealed class AssistantController : IDisposable
         }
         Heard?.Invoke(r, matches, accepted);
         if (accepted)
-            _engine.ExecuteAsync(matches);
+            ExecuteAsync(matches);
         if (accepted)
             LearnVoiceFromPlay(r);
     }
@@ -1548,7 +1558,7 @@ public sealed class AssistantController : IDisposable
         }
         Heard?.Invoke(r, accepted ? matches : Array.Empty<CommandMatch>(), accepted);
         if (accepted)
-            _engine.ExecuteAsync(matches);
+            ExecuteAsync(matches);
     }
 
     private void OnWhisper(SpeechResult r)
@@ -1586,7 +1596,7 @@ public sealed class AssistantController : IDisposable
         }
         Heard?.Invoke(r, matches, accepted);
         if (accepted)
-            _engine.ExecuteAsync(matches);
+            ExecuteAsync(matches);
     }
 
     /// <summary>Keeps a smoothed Whisper delay and switches between the slow and normal paths.</summary>
@@ -1883,7 +1893,7 @@ public sealed class AssistantController : IDisposable
         Network.Dispose();
         _headMouse.Dispose();
         _face.Dispose();
-        _engine.StopAllAsync(sweep: true).Wait(TimeSpan.FromMilliseconds(500));
+        ReleaseAllAsync().Wait(TimeSpan.FromMilliseconds(500));
         _sapi?.Dispose();
         _whisper?.Dispose();
         _mic?.Dispose();

@@ -42,6 +42,7 @@ public sealed class GameDetector(int intervalMs) : IDisposable
             var window = GetForegroundWindow();
             if (window == 0) return;                       // nothing in front for a moment (during a switch)
             var pid = ProcessIdOf(window);
+            if (pid == Environment.ProcessId) return;      // the assistant's own windows: the game stays the one in front
             if (Current is { } last && last.Window == window && last.ProcessId == pid) return;
             string name;
             try

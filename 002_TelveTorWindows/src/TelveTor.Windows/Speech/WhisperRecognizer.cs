@@ -298,7 +298,17 @@ public sealed class WhisperRecognizer : ISpeechRecognizer
             throw new FileNotFoundException("no speech model at " + (path ?? "(no path set)"), path);
         try
         {
-            return WhisperFactory.FromPath(path, new WhisperFactoryOptions { UseGpu = gpu });
+            var model = WhisperFactory.FromPath(path, new WhisperFactoryOptions { UseGpu = gpu });
+            try
+            {
+                model.CreateBuilder().Build().Dispose();   // FromPath reads the file only when a processor is built
+            }
+            catch
+            {
+                model.Dispose();
+                throw;
+            }
+            return model;
         }
         catch (Exception e)
         {

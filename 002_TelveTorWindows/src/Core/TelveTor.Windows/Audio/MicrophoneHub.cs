@@ -167,7 +167,7 @@ public sealed class MicrophoneHub : IDisposable
         {
             var peak = 0;
             foreach (var s in samples) peak = Math.Max(peak, Math.Abs((int)s));
-            Level?.Invoke(Math.Min(100, peak * 100 / 32768));
+            Level?.Invoke(Math.Min(100, (peak * 100 + 32767) / 32768));   // rounded up: any sound reads 1 or more
             Samples?.Invoke(samples);
         }
     }

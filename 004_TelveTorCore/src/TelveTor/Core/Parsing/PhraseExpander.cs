@@ -13,9 +13,10 @@ public static class PhraseExpander
     public static IReadOnlyList<string> ExpandProfile(IEnumerable<VoiceCommand> commands, IReadOnlySet<string>? languages = null)
     {
         var phrases = new List<string>(CommandMatcher.StopAllPhrases);
-        foreach (var cmd in commands)
-            foreach (var (_, phrase) in CommandPhrases.For(cmd, languages))
-                phrases.Add(string.Join(' ', CommandMatcher.Tokenize(phrase).Select(t => Placeholder(cmd, t))));
+        var forms = commands.SelectMany(c => CommandPhrases.For(c, languages).Select(f => (Command: c, f.Kind, f.Phrase)));
+        // Every command's own phrase comes before any hold or release form: Whisper's prompt is cut short.
+        foreach (var (cmd, _, phrase) in forms.OrderBy(f => f.Kind == MatchKind.Execute ? 0 : 1))
+            phrases.Add(string.Join(' ', CommandMatcher.Tokenize(phrase).Select(t => Placeholder(cmd, t))));
         return phrases.Where(p => p.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
