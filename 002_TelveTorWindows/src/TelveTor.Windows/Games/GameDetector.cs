@@ -13,17 +13,23 @@ public sealed record ForegroundApp(nint Window, int ProcessId, string ProcessNam
 /// Polled rather than hooked: a foreground hook needs a message loop on its thread, and a few
 /// checks a second are cheap.
 /// </summary>
-public sealed class GameDetector(int intervalMs) : IDisposable
+public sealed class GameDetector : IDisposable
 {
+    private readonly int _intervalMs;
     private Timer? _timer;
     private int _busy;
+
+    public GameDetector(int intervalMs)
+    {
+        _intervalMs = intervalMs;
+    }
 
     /// <summary>Raised on a timer thread when another window or program comes to the front.</summary>
     public event Action<ForegroundApp>? Changed;
 
     public ForegroundApp? Current { get; private set; }
 
-    public void Start() => _timer ??= new Timer(_ => Poll(), null, 0, intervalMs);
+    public void Start() => _timer ??= new Timer(_ => Poll(), null, 0, _intervalMs);
 
     public static nint ForegroundWindow() => GetForegroundWindow();
 

@@ -8,12 +8,20 @@ namespace TelveTor.Windows.Network;
 public enum ProbeKind { Ping, Http }
 
 /// <summary>One address the network page watches: its latest probe and a history for the chart.</summary>
-public sealed class NetworkTarget(string id, string name, ProbeKind kind, string address)
+public sealed class NetworkTarget
 {
-    public string Id { get; } = id;
-    public string Name { get; } = name;
-    public ProbeKind Kind { get; } = kind;
-    public string Address { get; } = address;
+    public NetworkTarget(string id, string name, ProbeKind kind, string address)
+    {
+        Id = id;
+        Name = name;
+        Kind = kind;
+        Address = address;
+    }
+
+    public string Id { get; }
+    public string Name { get; }
+    public ProbeKind Kind { get; }
+    public string Address { get; }
     public double? LastMs { get; internal set; }
 
     /// <summary>Null until the first probe has come back.</summary>
@@ -35,7 +43,7 @@ public sealed class NetworkMonitor : IDisposable
     private const int PingTimeoutMs = 2000;
     private readonly Timer _timer;
     private readonly Func<NetworkInfo?> _readInfo;
-    private readonly object _gate = new();
+    private readonly object _lock = new();
     private string? _serverUrl;
     private string? _pingHost;
     private int _intervalMs = 1000;
@@ -70,7 +78,7 @@ public sealed class NetworkMonitor : IDisposable
 
     public void Configure(string? serverUrl, string? pingHost)
     {
-        lock (_gate)
+        lock (_lock)
         {
             (_serverUrl, _pingHost) = (serverUrl, pingHost);
             Rebuild();
@@ -102,7 +110,7 @@ public sealed class NetworkMonitor : IDisposable
         try
         {
             Info = _readInfo();
-            lock (_gate) Rebuild();
+            lock (_lock) Rebuild();
             await Task.WhenAll(Targets.Select(ProbeOneAsync));
             Updated?.Invoke();
         }

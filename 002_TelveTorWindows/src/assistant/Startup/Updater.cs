@@ -30,14 +30,20 @@ public enum UpdateState { UpToDate, Preview, Available, Downloading, ReadyToInst
 /// Nothing is offered unless the feed carries a signature from the official key: a feed that can't show
 /// one is refused, whoever serves it.
 /// </summary>
-public sealed class Updater(Func<string> feedUrl)
+public sealed class Updater
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
-    private readonly object _gate = new();
+    private readonly Func<string> _feedUrl;
+    private readonly object _lock = new();
     private readonly SignedFeed _feed = new();
     private UpdateManager? _velopack;
     private Task<UpdateResult>? _running;
     private VelopackAsset? _ready;
+
+    public Updater(Func<string> feedUrl)
+    {
+        _feedUrl = feedUrl;
+    }
 
     /// <summary>Any change of state or download progress.</summary>
     public event Action? Changed;
@@ -64,7 +70,7 @@ public sealed class Updater(Func<string> feedUrl)
     /// </summary>
     public Task<UpdateResult> CheckAsync(bool explicitCheck = false)
     {
-        lock (_gate)
+        lock (_lock)
         {
             if (_running is not { IsCompleted: false })
                 _running = Task.Run(() => RunAsync(explicitCheck));
@@ -93,7 +99,7 @@ public sealed class Updater(Func<string> feedUrl)
 
     private async Task<UpdateResult> CheckFeedAsync()
     {
-        var feedUri = UpdateFeed.FileUri(feedUrl(), UpdateFeed.VelopackFile);
+        var feedUri = UpdateFeed.FileUri(_feedUrl(), UpdateFeed.VelopackFile);
         if (feedUri is null)
             return Result(UpdateState.Failed, "The update server address isn't a web address");
 

@@ -9,7 +9,7 @@ namespace TelveTor.Core.Profiles;
 /// The profiles: one JSON file each in a folder, with the language packs in its "languages"
 /// folder. "Default" holds the commands for every game and is always there.
 /// </summary>
-public sealed class ProfileStore(string directory)
+public sealed class ProfileStore
 {
     public const string DefaultName = "Default";
 
@@ -25,7 +25,12 @@ public sealed class ProfileStore(string directory)
         Converters = { new JsonStringEnumConverter() },
     };
 
-    public string Directory { get; } = directory;
+    public ProfileStore(string directory)
+    {
+        Directory = directory;
+    }
+
+    public string Directory { get; }
 
     public List<Profile> Profiles { get; } = [];
 
