@@ -301,7 +301,7 @@ public sealed class WhisperRecognizer : ISpeechRecognizer
             var model = WhisperFactory.FromPath(path, new WhisperFactoryOptions { UseGpu = gpu });
             try
             {
-                model.CreateBuilder().Build().Dispose();   // FromPath reads the file only when a processor is built
+                model.CreateBuilder().Build().Dispose();   // FromPath reads the file only when it is first used
             }
             catch
             {
