@@ -64,7 +64,7 @@ public sealed class SpeechTests
     }
 
     [Fact]
-    public void Whispers_prompt_reaches_every_bundled_command_before_the_hold_and_release_forms()
+    public void Whispers_prompt_reaches_every_bundled_command()
     {
         var store = new ProfileStore(Path.Combine(AppContext.BaseDirectory, "profiles"));
         store.Load();
