@@ -688,7 +688,7 @@ public sealed class AssistantController : IDisposable
         if (Paused)
             return;
         Paused = true;
-        _engine.StopAllAsync(sweep: true);   // key up / release the stick / back to centre
+        ReleaseAllAsync();   // key up / release the stick / back to centre, and what Try started
         _gestures.EndAll();
         NumbersRequested?.Invoke("hide");         // close the number panel too
         Log?.Invoke("Assistant paused. Say \"resume assistant\" to carry on.");
@@ -1327,12 +1327,13 @@ public sealed class AssistantController : IDisposable
     }
 
     /// <summary>Release everything the assistant is holding, and whatever Try in the command editor started.</summary>
-    public Task ReleaseAllAsync() => Task.WhenAll(_engine.StopAllAsync(sweep: true), _tryEngine.StopAllAsync());
+    public Task ReleaseAllAsync() =>
+        Task.WhenAll(_engine.StopAllAsync(sweep: true), _tryEngine.IsBusy ? _tryEngine.StopAllAsync() : Task.CompletedTask);
 
     /// <summary>Acts on what was heard or typed; "stop" also ends what Try in the command editor started.</summary>
     private Task ExecuteAsync(IReadOnlyList<CommandMatch> matches)
     {
-        if (matches.Any(m => m.Kind == MatchKind.StopAll))
+        if (_tryEngine.IsBusy && matches.Any(m => m.Kind == MatchKind.StopAll))
             _ = _tryEngine.StopAllAsync();
         return _engine.ExecuteAsync(matches);
     }

@@ -18,13 +18,15 @@ public sealed class GameDetector : IDisposable
     private readonly int _intervalMs;
     private Timer? _timer;
     private int _busy;
+    private nint _ownWindow;   // the assistant's own window last told, so it is told once and not at every poll
 
     public GameDetector(int intervalMs)
     {
         _intervalMs = intervalMs;
     }
 
-    /// <summary>Raised on a timer thread when another window or program comes to the front.</summary>
+    /// <summary>Raised on a timer thread when another window or program comes to the front, the
+    /// assistant's own windows included (so held keys are let go there); those never become Current.</summary>
     public event Action<ForegroundApp>? Changed;
 
     public ForegroundApp? Current { get; private set; }
@@ -48,7 +50,9 @@ public sealed class GameDetector : IDisposable
             var window = GetForegroundWindow();
             if (window == 0) return;                       // nothing in front for a moment (during a switch)
             var pid = ProcessIdOf(window);
-            if (pid == Environment.ProcessId) return;      // the assistant's own windows: the game stays the one in front
+            var own = pid == Environment.ProcessId;        // the assistant's own windows: the game stays Current
+            if (own && window == _ownWindow) return;
+            _ownWindow = own ? window : 0;
             if (Current is { } last && last.Window == window && last.ProcessId == pid) return;
             string name;
             try
@@ -63,7 +67,7 @@ public sealed class GameDetector : IDisposable
             var title = new StringBuilder(256);
             GetWindowText(window, title, title.Capacity);
             var app = new ForegroundApp(window, pid, name, title.ToString());
-            Current = app;
+            if (!own) Current = app;
             Changed?.Invoke(app);
         }
         catch
