@@ -301,7 +301,7 @@ public sealed class WhisperRecognizer : ISpeechRecognizer
             var model = WhisperFactory.FromPath(path, new WhisperFactoryOptions { UseGpu = gpu });
             try
             {
-                model.CreateBuilder().Build().Dispose();   // FromPath reads the file only when it is first used
+                model.CreateBuilder();   // a file that is no model fails here, not in FromPath
             }
             catch
             {
