@@ -98,6 +98,10 @@ internal sealed partial class DiagnosticsUploader : IDisposable
                 }
                 state = state with { File = name, Offset = offset + chunk.Length };
                 SaveState(state);
+                if (chunk.Length == MaxChunk)
+                {
+                    break; // the rest of this file goes next time, before any newer file moves the state past it
+                }
             }
             SaveState(state);
         }

@@ -264,6 +264,7 @@ public partial class App : Application
         }
         if (wheel is not null)
         {
+            _numbersRefresh?.Stop();
             _numbers.ShowOver(_controller.GameWindow, profile, wheel);
             _wheelShownAt = Environment.TickCount64;
             _wheelWatch ??= new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
@@ -276,6 +277,7 @@ public partial class App : Application
         await Task.Delay(400);
         var live = await _controller.SeeSlotsAsync(fresh: true);
         if (live is null && _controller.InventoryVisionWorks) { StopNumbers(); _controller.Notice("No inventory on screen: slot numbers not shown"); return; }
+        _wheelWatch?.Stop();
         _numbers.ShowOver(_controller.GameWindow, Merge(live, profile), null, live?.Occupied);
         _numbersRefresh ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
         _numbersRefresh.Tick -= RefreshNumbers;
@@ -288,8 +290,8 @@ public partial class App : Application
         if (_numbers is null || _controller is null || !_numbers.IsShowing) { _numbersRefresh?.Stop(); return; }
         if (!_controller.GameInFront()) { StopNumbers(); _controller.Notice("Game not in front: slot numbers hidden"); return; }
         var live = await _controller.SeeSlotsAsync(fresh: true);
-        if (live is null) { StopNumbers(); _controller.Notice("Inventory closed: slot numbers hidden"); return; }
-        _numbers.ShowOver(_controller.GameWindow, Merge(live, _controller.ActiveProfile.Slots), null, live.Occupied);
+        if (live is null && _controller.InventoryVisionWorks) { StopNumbers(); _controller.Notice("Inventory closed: slot numbers hidden"); return; }
+        _numbers.ShowOver(_controller.GameWindow, Merge(live, _controller.ActiveProfile.Slots), null, live?.Occupied);
     }
 
     private void StopNumbers()

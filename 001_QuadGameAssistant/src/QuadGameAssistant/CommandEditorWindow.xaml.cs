@@ -34,6 +34,7 @@ public partial class CommandEditorWindow : Window
     // Recording a key, and which text box it goes into.
     private WpfTextBox? _recordTarget;
     private string? _recordPrefix;
+    private string? _recordBefore;   // what the box held before recording, put back if no key comes
     private bool _loading;
 
     public CommandEditorWindow(AssistantController controller)
@@ -66,7 +67,14 @@ public partial class CommandEditorWindow : Window
     private void ProfileCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_loading) return;
-        SaveCurrent(quiet: true);
+        if (!SaveCurrent(quiet: true))
+        {
+            // Stay on the profile whose edit couldn't be saved, so it isn't lost.
+            _loading = true;
+            ProfileCombo.SelectedItem = _profile;
+            _loading = false;
+            return;
+        }
 
         _profile = ProfileCombo.SelectedItem as ProfileModel;
         LoadProfileSettings();
@@ -177,6 +185,10 @@ public partial class CommandEditorWindow : Window
         if (_loading) return;
         if (!CommitCommand())
         {
+            // Stay on the command whose edit couldn't be committed, so the list matches the form.
+            _loading = true;
+            CommandList.SelectedItem = CommandList.Items.Cast<System.Windows.Controls.ListBoxItem>().FirstOrDefault(i => i.Tag == _command);
+            _loading = false;
             return;
         }
         LoadCommand((CommandList.SelectedItem as System.Windows.Controls.ListBoxItem)?.Tag as VoiceCommand);
@@ -243,6 +255,7 @@ public partial class CommandEditorWindow : Window
     /// <summary>Writes the form back to the selected command. Returns false if it can't be done yet.</summary>
     private bool CommitCommand()
     {
+        CancelRecording();
         if (_command is null) return true;
         var phrase = PhraseBox.Text.Trim();
         if (phrase.Length == 0)
@@ -348,8 +361,10 @@ public partial class CommandEditorWindow : Window
 
     private void StartRecording(WpfTextBox target)
     {
+        CancelRecording();
         _recordTarget = target;
         _recordPrefix = null;
+        _recordBefore = target.Text;
         target.Text = "press a key…";
         Status("Press the key you want to use.");
         Focus(); // makes sure our window receives the next key
@@ -368,9 +383,18 @@ public partial class CommandEditorWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>Ends a recording that got no key: the box gets back what it held, so the prompt is never saved.</summary>
+    private void CancelRecording()
+    {
+        if (_recordTarget is not null) _recordTarget.Text = _recordBefore;
+        _recordTarget = null;
+        _recordPrefix = null;
+    }
+
     private void MouseButton_Click(object sender, RoutedEventArgs e)
     {
         var key = (string)((WpfButton)sender).Tag;
+        if (_recordTarget != KeyBox) CancelRecording();   // a mouse button is the command's key, never the chat key
         KeyBox.Text = _recordTarget == KeyBox && _recordPrefix is not null ? $"{_recordPrefix}+{key}" : key;
         _recordTarget = null;
         _recordPrefix = null;

@@ -13,7 +13,7 @@ public partial class CalibrationWindow : Window
 {
     private const double SettleSeconds = 2.0, MeasureSeconds = 2.5;
 
-    private readonly HeadCalibration _cal = new();
+    private HeadCalibration _cal = new();
     private readonly AssistantController _controller;
     private readonly List<Point> _trail = new();   // recent dot positions, for the comet tail
     private CancellationTokenSource? _run;
@@ -57,6 +57,7 @@ public partial class CalibrationWindow : Window
         StartButton.Visibility = Visibility.Collapsed; SaveButton.Visibility = Visibility.Collapsed;
         SkipButton.Visibility = Visibility.Visible; ResultText.Text = "";
         _trail.Clear();
+        _cal = new HeadCalibration();   // a new attempt starts from no samples
         _run = new CancellationTokenSource();
         try
         {

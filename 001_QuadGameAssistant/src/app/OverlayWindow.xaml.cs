@@ -91,7 +91,7 @@ public partial class OverlayWindow : Window
         _listening = listening;
         MicDot.Fill = new SolidColorBrush(listening
             ? Color.FromRgb(76, 175, 80) : Color.FromRgb(119, 119, 119));
-        if (!_fade.IsEnabled)
+        if (!_fade.IsEnabled && !_paused)
             HeardText.Text = listening ? "Listening" : "Not listening";
     }
 

@@ -1889,6 +1889,10 @@ public sealed class AssistantController : IDisposable
 
     public void Dispose()
     {
+        _updateTimer?.Dispose();
+        _silenceTimer?.Dispose();
+        _talk?.Dispose();
+        lock (_voiceLock) _voice?.Dispose();
         _detector.Dispose();
         _monitor.Dispose();
         Network.Dispose();

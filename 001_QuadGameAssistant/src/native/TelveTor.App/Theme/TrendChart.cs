@@ -174,7 +174,7 @@ public sealed class TrendChart : FrameworkElement
             var when = Text(nearest.T.ToString("HH:mm:ss", CultureInfo.CurrentCulture), 11, text2, dpi);
             var v = Text(valueText, 14, Res("Text1", Brushes.White), dpi, true);
             double tw = Math.Max(when.Width, v.Width) + 20, th = when.Height + v.Height + 14;
-            double tx = nx + 12 + tw > plot.Right ? nx - 12 - tw : nx + 12, ty = Math.Clamp(ny - th - 10, plot.Top, plot.Bottom - th);
+            double tx = nx + 12 + tw > plot.Right ? nx - 12 - tw : nx + 12, ty = Math.Clamp(ny - th - 10, plot.Top, Math.Max(plot.Top, plot.Bottom - th));
             dc.DrawRoundedRectangle(Res("Bg1", Brushes.Black), new Pen(Res("StrokeHot", Brushes.SteelBlue), 1), new Rect(tx, ty, tw, th), 6, 6);
             dc.DrawText(when, new(tx + 10, ty + 6));
             dc.DrawText(v, new(tx + 10, ty + 8 + when.Height));

@@ -107,6 +107,7 @@ public partial class VoiceTrainingWindow : Window
         _c.Training = true;
 
         _done = 0;
+        _learned = _understood = 0;
         _total = 1                                              // the mic check
                + Sentences.Length                               // 6 sentences, one try each
                + commands.Count * CommandTries;                 // every command, each try
@@ -402,10 +403,10 @@ public partial class VoiceTrainingWindow : Window
         if (heardMatches.Count == 1 && heardMatches[0].Command == cmd)
             return (Outcome.Understood, "✔ understood");
         if (heardMatches.Count > 0 && heardMatches.Any(m => m.Command != cmd))
-            return (Outcome.Conflict, "⚠ sounds like \"" + (heardMatches[0].Command?.Phrase ?? "stop") + "\", not learned");
+            return (Outcome.Conflict, "⚠ sounds like \"" + (heardMatches.First(m => m.Command != cmd).Command?.Phrase ?? "stop") + "\", not learned");
 
         var learned = _c.Teach(cmd.Phrase, heard);
-        return (Outcome.Learned, learned ? "✔ learned your way of saying it" : "✔ already known");
+        return (learned ? Outcome.Learned : Outcome.Understood, learned ? "✔ learned your way of saying it" : "✔ already known");
     }
 
     private void Pause_Click(object sender, RoutedEventArgs e)
