@@ -19,7 +19,7 @@ public sealed class FaceTrackingTests : IDisposable
 
     /// <summary>A client on a copy of the stand-in with <paramref name="poses"/> beside it
     /// (null: no pose file, so the stand-in's camera can't open).</summary>
-    private FaceTrackingClient Client(string? poses)
+    private FaceTrackingClient Client(string? poses, int? port = null)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "stubs", "vision", "vision_server.py"))) dir = dir.Parent!;
@@ -27,7 +27,7 @@ public sealed class FaceTrackingTests : IDisposable
         var script = Path.Combine(_dir, "vision_server.py");
         File.Copy(stub, script);
         if (poses is not null) File.WriteAllText(Path.Combine(_dir, "poses.txt"), poses);
-        var settings = new FaceTrackingSettings { Port = FreePortPair(), Camera = 3, ScriptPath = script, PythonPath = "python3" };
+        var settings = new FaceTrackingSettings { Port = port ?? FreePortPair(), Camera = 3, ScriptPath = script, PythonPath = "python3" };
         return new FaceTrackingClient(settings) { LogFile = LogFile };
     }
 
@@ -112,5 +112,19 @@ public sealed class FaceTrackingTests : IDisposable
         while (status?.StartsWith("Can't", StringComparison.Ordinal) != true)
             Assert.True(said.TryTake(out status, Patience));
         Assert.Matches(@"^Can't open camera 3: .*another app may be using it .*Trying again every 10 s$", status);
+    }
+
+    [Fact]
+    public void A_port_in_use_fails_Start_and_leaves_the_client_stopped_so_it_can_start_later()
+    {
+        var port = FreePortPair();
+        using var client = Client(poses: null, port);
+        using (new UdpClient(new IPEndPoint(IPAddress.Loopback, port)))
+        {
+            Assert.Throws<SocketException>(client.Start);
+            Assert.False(client.Running);
+        }
+        client.Start();
+        Assert.True(client.Running);
     }
 }

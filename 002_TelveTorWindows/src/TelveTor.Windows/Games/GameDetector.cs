@@ -52,8 +52,9 @@ public sealed class GameDetector : IDisposable
             var pid = ProcessIdOf(window);
             var own = pid == Environment.ProcessId;        // the assistant's own windows: the game stays Current
             if (own && window == _ownWindow) return;
+            var back = _ownWindow != 0;                    // from an own window back to the game: told again
             _ownWindow = own ? window : 0;
-            if (Current is { } last && last.Window == window && last.ProcessId == pid) return;
+            if (!back && Current is { } last && last.Window == window && last.ProcessId == pid) return;
             string name;
             try
             {

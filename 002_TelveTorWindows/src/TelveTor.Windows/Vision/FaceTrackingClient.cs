@@ -45,8 +45,9 @@ public sealed class FaceTrackingClient : IDisposable
         lock (_lock)
         {
             if (_cts is not null) return;
-            _cts = new CancellationTokenSource();
+            // The port first: if it is taken, Start throws and the client stays stopped, so it can be tried again.
             _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, _settings.Port));
+            _cts = new CancellationTokenSource();
         }
         var ct = _cts.Token;
         _ = Task.Run(() => ReceiveLoop(ct));
@@ -64,6 +65,7 @@ public sealed class FaceTrackingClient : IDisposable
         var process = _process;
         _process = null;
         try { if (process is { HasExited: false } && !process.WaitForExit(2000)) process.Kill(entireProcessTree: true); } catch { }
+        process?.Dispose();
         try { _udp?.Dispose(); } catch { }
         _udp = null;
         Latest = null;
@@ -92,6 +94,8 @@ public sealed class FaceTrackingClient : IDisposable
             {
                 // The first start is immediate; later ones wait out RetryAfter.
                 if (DateTime.UtcNow - _lastStart > RetryAfter) StartCompanion();
+                // Stop may have run while the companion was starting, before it was stored: end it here.
+                if (ct.IsCancellationRequested) try { _process?.Kill(entireProcessTree: true); } catch { }
             }
             try { await Task.Delay(1000, ct); } catch (OperationCanceledException) { break; }
         }
@@ -129,6 +133,7 @@ public sealed class FaceTrackingClient : IDisposable
             foreach (var a in new[] { "--camera", _settings.Camera.ToString(), "--port", _settings.Port.ToString(),
                                       "--parent-pid", Environment.ProcessId.ToString() })
                 psi.ArgumentList.Add(a);
+            _process?.Dispose();   // the one that exited
             _process = Process.Start(psi);
             if (_process != null)
             {

@@ -101,6 +101,7 @@ public sealed class SystemMonitor : IDisposable
         _timer.Dispose();
         _nvml?.Dispose();
         _gpuCounters?.Dispose();
+        _self.Dispose();
     }
 
     [StructLayout(LayoutKind.Sequential)]
