@@ -17,6 +17,7 @@ public sealed class ParsingTests
             Action = new() { Type = ActionType.Chat, Text = "/craft {item}" },
         },
         new() { Phrase = "jump and crouch", Action = new() { Type = ActionType.Tap, Control = new(null, "X") } },
+        new() { Phrase = "weapon two", Action = new() { Type = ActionType.Tap, Control = new(null, "2") } },
     ];
 
     [Theory]
@@ -99,6 +100,8 @@ public sealed class ParsingTests
     [InlineData("um jump please", "jump")]
     [InlineData("jumb and fyre", "jump + fire")]
     [InlineData("open the door", "")]
+    [InlineData("weapen two", "weapon two")]
+    [InlineData("kraft metal frag", "craft metal frags")]
     public void A_misheard_phrase_is_matched_by_how_it_sounds(string heard, string expected)
     {
         var result = new FuzzyMatcher(Commands).Match(heard);

@@ -21,6 +21,7 @@ public sealed class HeadCamera
     private double _centreYaw;
     private double _centrePitch;
     private bool _centred;
+    private bool _recentre;   // Centre() without a face: the next sample is the centre, even over a calibrated one
     private double _yaw;
     private double _pitch;
     private bool _face;
@@ -84,8 +85,9 @@ public sealed class HeadCamera
 
             if (!_centred)
             {
-                _centreYaw = Settings.CentreYaw ?? yaw;
-                _centrePitch = Settings.CentrePitch ?? pitch;
+                _centreYaw = _recentre ? yaw : Settings.CentreYaw ?? yaw;
+                _centrePitch = _recentre ? pitch : Settings.CentrePitch ?? pitch;
+                _recentre = false;
                 _yaw = yaw;
                 _pitch = pitch;
                 _centred = true;
@@ -136,6 +138,7 @@ public sealed class HeadCamera
             else
             {
                 _centred = false;
+                _recentre = true;
             }
         }
     }

@@ -51,7 +51,7 @@ public static class UpdateFeed
                         continue;
                     if (!TryGet(a, "Version", out var ver))
                         continue;
-                    var candidate = ParseVersion(ver.GetString());
+                    var candidate = ParseVersion(ver.ValueKind == JsonValueKind.String ? ver.GetString() : null);
                     if (candidate is null) continue;
                     if (newest is null || candidate > newest.Version)
                         newest = new ReleaseInfo(candidate,
@@ -63,7 +63,7 @@ public static class UpdateFeed
             // Simple shape: { "version": "…", "notes": "…", "file": "…" }.
             if (TryGet(root, "version", out var simple))
             {
-                var v = ParseVersion(simple.GetString());
+                var v = ParseVersion(simple.ValueKind == JsonValueKind.String ? simple.GetString() : null);
                 if (v is not null)
                     return new ReleaseInfo(v, Str(root, "notes"), Str(root, "file"));
             }

@@ -65,7 +65,7 @@ public static class InventoryVision
             }
         // The coarse steps skip pixels, so take a 1 px pass over the winner's neighbourhood
         // before calling it a fit.
-        if (step > 1)
+        if (step > 1 && best > -1)   // with nothing searched there is no winner to refine
             for (double y = by - step; y <= by + step; y++)
                 for (double x = bx - step; x <= bx + step; x++)
                 {

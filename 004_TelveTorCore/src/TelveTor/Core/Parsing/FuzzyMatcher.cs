@@ -25,9 +25,12 @@ public sealed class FuzzyMatcher
 
         foreach (var c in commands)
         {
+            // One template for each choice of options, as each option is said in its own words.
+            var choices = c.Options.Values.Aggregate(1, (n, options) => n * Math.Max(1, options.Count));
             foreach (var (kind, phrase) in CommandPhrases.For(c, null))
             {
-                _templates.Add(new(kind, c, Parts(phrase, c), false));
+                for (int choice = 0; choice < choices; choice++)
+                    _templates.Add(new(kind, c, Parts(phrase, c), false, choice));
             }
 
             if (aliases is null || !aliases.TryGetValue(c.Phrase, out var taught)) continue;
@@ -90,13 +93,14 @@ public sealed class FuzzyMatcher
         }
 
         var key = Key(words);
+        var asHeard = Key(tokens);   // the numbers as words, for a phrase that holds a number word of its own
         (Template pattern, double score)? bestT = null;
         double second = 0;
 
         foreach (var t in _templates)
         {
-            if (t.NumberSlots.Count != numbers.Count) continue;
-            var sim = Similarity(key, t.Key);
+            if (t.NumberSlots.Count > 0 && t.NumberSlots.Count != numbers.Count) continue;
+            var sim = Similarity(t.NumberSlots.Count == 0 ? asHeard : key, t.Key);
             if (t.Taught && sim >= .999) sim = 1.01;
 
             if (bestT is null || sim > bestT.Value.score)
@@ -235,13 +239,14 @@ public sealed class FuzzyMatcher
         public bool Taught { get; }
         public string Key { get; }
 
-        public Template(MatchKind kind, VoiceCommand? cmd, List<string> parts, bool taught)
+        public Template(MatchKind kind, VoiceCommand? cmd, List<string> parts, bool taught, int choice = 0)
         {
             Kind = kind;
             Command = cmd;
             Taught = taught;
 
-            //  An option slot reads as its first option, any other slot as a number.
+            //  An option slot reads as the option that the choice picks (a digit of it for each
+            //  slot, counted in that slot's options), any other slot as a number.
             var words = new List<string>();
             foreach (var part in parts)
             {
@@ -250,8 +255,10 @@ public sealed class FuzzyMatcher
                     var name = part[1..^1];
                     if (cmd != null && cmd.Options.TryGetValue(name, out var options) && options.Count > 0)
                     {
-                        FixedSlots[name] = options[0];
-                        words.Add(CommandMatcher.Tokenize(options[0]).FirstOrDefault() ?? "");
+                        var option = options[choice % options.Count];
+                        choice /= options.Count;
+                        FixedSlots[name] = option;
+                        words.AddRange(CommandMatcher.Tokenize(option));
                     }
                     else
                     {

@@ -260,6 +260,7 @@ public sealed class ActionEngine
         {
             cts.Cancel();
         }
+        bool released = true;
         foreach (IControlOutput output in _outputs)
         {
             try
@@ -270,11 +271,13 @@ public sealed class ActionEngine
                     sweepable.Sweep();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                released = false;
+                Log?.Invoke($"Couldn't release everything on {output.Kind}: {ex.Message}");
             }
         }
-        Log?.Invoke("Released everything");
+        Log?.Invoke(released ? "Released everything" : "Released what could be let go");
         HeldChanged?.Invoke();
     }
 
@@ -723,6 +726,7 @@ public sealed class ActionEngine
 
     private async Task PressHeld(Control c, IControlOutput o, VoiceCommand owner, CancellationToken ct, bool timed = false)
     {
+        Held held;
         lock (_lock)
         {
             if (_held.TryGetValue(c.Id, out Held? existing))
@@ -736,9 +740,18 @@ public sealed class ActionEngine
                 }
                 return;
             }
-            _held[c.Id] = new Held(c.Id, c.NameFor(o.Kind), owner, () => o.ReleaseAsync(c), timed);
+            _held[c.Id] = held = new Held(c.Id, c.NameFor(o.Kind), owner, () => o.ReleaseAsync(c), timed);
         }
-        await o.PressAsync(c, ct);
+        try
+        {
+            await o.PressAsync(c, ct);
+        }
+        catch
+        {
+            // Never pressed, so not held: a toggle presses it next time instead of letting go.
+            lock (_lock) if (_held.TryGetValue(c.Id, out Held? h) && ReferenceEquals(h, held)) _held.Remove(c.Id);
+            throw;
+        }
         Log?.Invoke($"Hold {c.NameFor(o.Kind)}");
         HeldChanged?.Invoke();
     }
@@ -803,6 +816,7 @@ public sealed class ActionEngine
             if (_running.TryGetValue(owner, out CancellationTokenSource? current) && current == cts)
             {
                 _running.Remove(owner);
+                cts.Dispose();   // no one else holds it now: its link to the stop token goes too
             }
         }
     }
