@@ -66,8 +66,13 @@ public sealed class LiveSocket : IDisposable
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-            if (_ws.State is WebSocketState.Open or WebSocketState.CloseReceived)
-                await _ws.CloseOutputAsync(status, reason, cts.Token);
+            await _send.WaitAsync(cts.Token);   // a close is output too, so it never runs beside a send
+            try
+            {
+                if (_ws.State is WebSocketState.Open or WebSocketState.CloseReceived)
+                    await _ws.CloseOutputAsync(status, reason, cts.Token);
+            }
+            finally { _send.Release(); }
         }
         catch { /* already gone */ }
     }
