@@ -112,7 +112,7 @@ public partial class CommandEditorWindow : Window
         var game = _controller.Foreground?.ProcessName;
         if (game is null) return;
         CreateProfile(new ProfileModel { Name = game, Processes = [game] });
-        NewForGameButton.IsEnabled = false;
+        NewForGameButton.IsEnabled = _controller.Store.ForProcess(game) is null;
     }
 
     private void NewProfile_Click(object sender, RoutedEventArgs e) =>
@@ -120,7 +120,7 @@ public partial class CommandEditorWindow : Window
 
     private void CreateProfile(ProfileModel profile)
     {
-        SaveCurrent(quiet: true);
+        if (!SaveCurrent(quiet: true)) return;   // the edit that couldn't be saved stays in front
         profile.Commands.Add(new VoiceCommand
         {
             Phrase = "jump",

@@ -101,6 +101,7 @@ public sealed class ParsingTests
     [InlineData("jumb and fyre", "jump + fire")]
     [InlineData("open the door", "")]
     [InlineData("weapen two", "weapon two")]
+    [InlineData("weapen three", "")]
     [InlineData("kraft metal frag", "craft metal frags")]
     public void A_misheard_phrase_is_matched_by_how_it_sounds(string heard, string expected)
     {

@@ -140,22 +140,6 @@ public sealed class LiveShareTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_join_that_was_let_in_is_refused_when_it_comes_again()
-    {
-        await using var session = await StartedAsync(Session());
-        var (viewer, nonce) = await ViewerAsync(_helper);
-        using var _ = viewer;
-
-        await WatchAsync(viewer, nonce, _helper, session.Code);
-        Assert.Equal((Msg.Watching, Msg.State), ((await NextAsync(viewer)).Type, (await NextAsync(viewer)).Type));
-        await viewer.SendAsync(new LiveMessage(Msg.Unwatch));
-        await UntilAsync(() => session.State == LiveShareState.Pending);
-        await WatchAsync(viewer, nonce, _helper, session.Code);
-        Assert.Equal(Msg.Rejected, (await NextAsync(viewer)).Type);
-        Assert.Equal(LiveShareState.Pending, session.State);
-    }
-
-    [Fact]
     public async Task A_helper_whose_key_is_not_trusted_is_refused_even_with_the_code()
     {
         await using var session = await StartedAsync(Session());

@@ -69,8 +69,8 @@ public sealed class HeadCamera
 
     /// <summary>
     /// Feed a new orientation sample. The first sample after a face is acquired
-    /// becomes the centre unless one was calibrated, so the camera always starts
-    /// at rest wherever the user happens to be looking.
+    /// becomes the centre unless one was calibrated (or Centre() asked for it without
+    /// a face), so the camera always starts at rest wherever the user happens to be looking.
     /// </summary>
     public void Update(bool face, double yaw, double pitch)
     {

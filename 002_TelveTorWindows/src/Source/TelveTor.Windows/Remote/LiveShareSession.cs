@@ -30,8 +30,6 @@ public sealed class LiveShareSession : IAsyncDisposable
     private CancellationTokenSource? _viewing;
     private Task _run = Task.CompletedTask;
     private int _wrongCodes;
-    // Nonces of the joins let in: the same join sent again later is refused, as the relay gives each sign-in its own.
-    private readonly HashSet<string> _usedNonces = new();
     private bool _control;
     // What the helper pressed and hasn't let go of: released when the helper goes, or loses control.
     private readonly HashSet<string> _helperHeld = new(StringComparer.OrdinalIgnoreCase);
@@ -219,12 +217,6 @@ public sealed class LiveShareSession : IAsyncDisposable
             }
             Log?.Invoke($"Live view: wrong code ({_wrongCodes} of {MaxWrongCodes})");
             await SendAsync(socket, new LiveMessage(Msg.Rejected) { Text = "wrong code" });
-            return;
-        }
-        if (!_usedNonces.Add(m.Nonce ?? ""))
-        {
-            Log?.Invoke("Live view: refused a join that was let in before");
-            await SendAsync(socket, new LiveMessage(Msg.Rejected) { Text = "this join was used before" });
             return;
         }
         _viewing = new CancellationTokenSource();

@@ -93,14 +93,15 @@ public sealed class FuzzyMatcher
         }
 
         var key = Key(words);
-        var asHeard = Key(tokens);   // the numbers as words, for a phrase that holds a number word of its own
         (Template pattern, double score)? bestT = null;
         double second = 0;
 
         foreach (var t in _templates)
         {
-            if (t.NumberSlots.Count > 0 && t.NumberSlots.Count != numbers.Count) continue;
-            var sim = Similarity(t.NumberSlots.Count == 0 ? asHeard : key, t.Key);
+            // A phrase that says its own numbers ("weapon two") fits when just those are heard.
+            var said = t.NumberSlots.Count == 0 && t.Said.Count > 0 && t.Said.SequenceEqual(numbers);
+            if (!said && t.NumberSlots.Count != numbers.Count) continue;
+            var sim = Similarity(key, said ? t.SaidKey : t.Key);
             if (t.Taught && sim >= .999) sim = 1.01;
 
             if (bestT is null || sim > bestT.Value.score)
@@ -238,6 +239,8 @@ public sealed class FuzzyMatcher
         public VoiceCommand? Command { get; }
         public bool Taught { get; }
         public string Key { get; }
+        public List<int> Said { get; } = new();
+        public string SaidKey { get; }
 
         public Template(MatchKind kind, VoiceCommand? cmd, List<string> parts, bool taught, int choice = 0)
         {
@@ -269,6 +272,16 @@ public sealed class FuzzyMatcher
                 else words.Add(part);
             }
             Key = FuzzyMatcher.Key(words);
+
+            //  The numbers the phrase says itself, read as heard words are, and the key with them set aside.
+            var saidWords = new List<string>();
+            for (int i = 0; i < words.Count;)
+            {
+                int read = NumberWords.TryParse(words, i, out int n);
+                if (read > 0) { saidWords.Add("#"); Said.Add(n); i += read; }
+                else saidWords.Add(words[i++]);
+            }
+            SaidKey = FuzzyMatcher.Key(saidWords);
         }
     }
 }
