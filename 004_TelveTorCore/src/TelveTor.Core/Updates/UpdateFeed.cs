@@ -49,9 +49,7 @@ public static class UpdateFeed
                         && type.ValueKind == JsonValueKind.String
                         && !type.GetString()!.Equals("Full", StringComparison.OrdinalIgnoreCase))
                         continue;
-                    if (!TryGet(a, "Version", out var ver))
-                        continue;
-                    var candidate = ParseVersion(ver.ValueKind == JsonValueKind.String ? ver.GetString() : null);
+                    var candidate = ParseVersion(Str(a, "Version"));
                     if (candidate is null) continue;
                     if (newest is null || candidate > newest.Version)
                         newest = new ReleaseInfo(candidate,
@@ -61,12 +59,9 @@ public static class UpdateFeed
             }
 
             // Simple shape: { "version": "…", "notes": "…", "file": "…" }.
-            if (TryGet(root, "version", out var simple))
-            {
-                var v = ParseVersion(simple.ValueKind == JsonValueKind.String ? simple.GetString() : null);
-                if (v is not null)
-                    return new ReleaseInfo(v, Str(root, "notes"), Str(root, "file"));
-            }
+            var v = ParseVersion(Str(root, "version"));
+            if (v is not null)
+                return new ReleaseInfo(v, Str(root, "notes"), Str(root, "file"));
             return null;
         }
         catch (JsonException)

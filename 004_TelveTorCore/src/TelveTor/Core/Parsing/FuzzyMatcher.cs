@@ -29,8 +29,9 @@ public sealed class FuzzyMatcher
             var choices = c.Options.Values.Aggregate(1, (n, options) => n * Math.Max(1, options.Count));
             foreach (var (kind, phrase) in CommandPhrases.For(c, null))
             {
+                var parts = Parts(phrase, c);
                 for (int choice = 0; choice < choices; choice++)
-                    _templates.Add(new(kind, c, Parts(phrase, c), false, choice));
+                    _templates.Add(new(kind, c, parts, false, choice));
             }
 
             if (aliases is null || !aliases.TryGetValue(c.Phrase, out var taught)) continue;
@@ -77,7 +78,8 @@ public sealed class FuzzyMatcher
         return new Result(Array.Empty<CommandMatch>(), best?.Item2 ?? 0, best is null ? "no similar command" : $"closest was {best.Value.Item1} ({best.Value.Item2:P0})");
     }
 
-    private (CommandMatch, double)? Best(List<string> tokens)
+    /// <summary>The words with each number in them read as "#", and those numbers in order.</summary>
+    private static (List<string> Words, List<int> Numbers) SetNumbersAside(IReadOnlyList<string> tokens)
     {
         var words = new List<string>();
         var numbers = new List<int>();
@@ -91,6 +93,12 @@ public sealed class FuzzyMatcher
             }
             else { words.Add(tokens[i]); i++; }
         }
+        return (words, numbers);
+    }
+
+    private (CommandMatch, double)? Best(List<string> tokens)
+    {
+        var (words, numbers) = SetNumbersAside(tokens);
 
         var key = Key(words);
         (Template pattern, double score)? bestT = null;
@@ -239,7 +247,7 @@ public sealed class FuzzyMatcher
         public VoiceCommand? Command { get; }
         public bool Taught { get; }
         public string Key { get; }
-        public List<int> Said { get; } = new();
+        public List<int> Said { get; }
         public string SaidKey { get; }
 
         public Template(MatchKind kind, VoiceCommand? cmd, List<string> parts, bool taught, int choice = 0)
@@ -274,13 +282,7 @@ public sealed class FuzzyMatcher
             Key = FuzzyMatcher.Key(words);
 
             //  The numbers the phrase says itself, read as heard words are, and the key with them set aside.
-            var saidWords = new List<string>();
-            for (int i = 0; i < words.Count;)
-            {
-                int read = NumberWords.TryParse(words, i, out int n);
-                if (read > 0) { saidWords.Add("#"); Said.Add(n); i += read; }
-                else saidWords.Add(words[i++]);
-            }
+            (var saidWords, Said) = SetNumbersAside(words);
             SaidKey = FuzzyMatcher.Key(saidWords);
         }
     }
