@@ -457,7 +457,7 @@ public sealed class ActionEngine
                 ClickGridSpec grid = a.Grid ?? throw new InvalidOperationException("Click-grid action has no grid");
                 Control button = a.Control ?? new Control(null, "MouseLeft");
                 IControlOutput? output = _outputs.FirstOrDefault(x => x.IsReady && x.CanClickAt) ?? throw new InvalidOperationException("Clicking needs keyboard & mouse output");
-                int interval = Profile.FairPlay ? Math.Max(a.IntervalMs, 120) : a.IntervalMs;
+                int interval = Profile.FairPlay ? Math.Max(a.IntervalMs, FairPlay.MinHelperIntervalMs) : a.IntervalMs;
                 List<(double X, double Y)> points = grid.Points().ToList();
                 // Starting from the pointer clicks only the filled slots from there on.
                 (double X, double Y) pointer = default;
@@ -650,12 +650,12 @@ public sealed class ActionEngine
             {
                 int slot = SlotNumber(Fill(a.From, slots));
                 // The item's known label, or else the spoken words in lower case.
-                string made = ItemKinds.Label(Fill(a.Item, slots)) ?? Fill(a.Item, slots).Trim().ToLowerInvariant();
+                string label = ItemKinds.Label(Fill(a.Item, slots)) ?? Fill(a.Item, slots).Trim().ToLowerInvariant();
                 if (TeachItem == null)
                 {
                     throw new InvalidOperationException("Item learning isn't available");
                 }
-                Hint(await TeachItem(slot, made, ct));
+                Hint(await TeachItem(slot, label, ct));
                 break;
             }
             case ActionType.WhatItem:

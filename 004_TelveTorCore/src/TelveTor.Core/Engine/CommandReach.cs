@@ -99,8 +99,8 @@ public static class CommandReach
                 IReadOnlyList<int>? acc = null;                   // the steps' reachable sets, intersected
                 foreach (var step in a.Steps ?? new List<ActionSpec>())
                 {
-                    var step_reach = Numbers(step, slot, profile, outputs);
-                    if (step_reach is not null) acc = acc is null ? step_reach : acc.Intersect(step_reach).ToList();
+                    var stepReach = Numbers(step, slot, profile, outputs);
+                    if (stepReach is not null) acc = acc is null ? stepReach : acc.Intersect(stepReach).ToList();
                 }
                 return acc;
             default:

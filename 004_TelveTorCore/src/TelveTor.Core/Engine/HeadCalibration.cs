@@ -119,17 +119,17 @@ public sealed class HeadCalibration
         bool yawInverted = left.Sign > 0 || double.IsNaN(left.Sign) && right.Sign < 0;
         bool pitchInverted = up.Sign > 0 || double.IsNaN(up.Sign) && down.Sign < 0;
 
-        double yawAbsSign = double.IsNaN(left.Sign) ? (yawInverted ? 1 : -1) : left.Sign;
-        double pitchAbsSign = double.IsNaN(up.Sign) ? (pitchInverted ? 1 : -1) : up.Sign;
+        double leftTurnSign = double.IsNaN(left.Sign) ? (yawInverted ? 1 : -1) : left.Sign;
+        double upTurnSign = double.IsNaN(up.Sign) ? (pitchInverted ? 1 : -1) : up.Sign;
 
         // Full speed is reached a little before the full turn, and the still
         // zone is kept clear of it.
         double SpeedRange(double extent) => Math.Max(extent * 0.85, dead + 1.5);
 
-        var negYaw = yawAbsSign < 0 ? SpeedRange(left.Extent) : SpeedRange(right.Extent);
-        var posYaw = yawAbsSign < 0 ? SpeedRange(right.Extent) : SpeedRange(left.Extent);
-        var negPitch = pitchAbsSign < 0 ? SpeedRange(up.Extent) : SpeedRange(down.Extent);
-        var posPitch = pitchAbsSign < 0 ? SpeedRange(down.Extent) : SpeedRange(up.Extent);
+        var negYaw = leftTurnSign < 0 ? SpeedRange(left.Extent) : SpeedRange(right.Extent);
+        var posYaw = leftTurnSign < 0 ? SpeedRange(right.Extent) : SpeedRange(left.Extent);
+        var negPitch = upTurnSign < 0 ? SpeedRange(up.Extent) : SpeedRange(down.Extent);
+        var posPitch = upTurnSign < 0 ? SpeedRange(down.Extent) : SpeedRange(up.Extent);
 
         if (Math.Max(left.Extent, right.Extent) > 2 * Math.Min(left.Extent, right.Extent))
         {

@@ -12,17 +12,17 @@ public enum ActionType
     Sequence,   // several actions one after another
     Stick,      // drive a full joystick axis to a value
     Wait,       // pause before the next sequence step
-    Stop,       // stop an action only this command started
-    Mode,       // switch the command file to another mode
-    Raw,        // poke an arbitrary pad byte by byte offset
-    ClickGrid,  // left-click the true pointer at a point on the screen grid
-    Drag,       // drag the pointer through several grid points
-    Numbers,    // left-click the numbered item for a quantity: "17" or "17 by 8"
-    ClickSlot,  // open a page, then left-click a slot, then close: "click slot T4 then V"
-    WheelPick,  // left-click a radial item: "WhatItem chicken" reads the text that item says
-    Camera,     // move the camera a direction a few steps: "look left five"
-    TeachItem,  // show the scanner the named items and save each picture: "learn these drumsticks"
-    WhatItem,   // say the name of what the selected radial item is: "what item"
+    Stop,       // stop everything: cancel running actions and let go of every held control
+    Mode,       // switch the QuadStick to another mode
+    Raw,        // send a QuadStick command line as written
+    ClickGrid,  // click the cells of a grid (or its filled slots)
+    Drag,       // drag one slot onto another
+    Numbers,    // show, hide or toggle the slot numbers
+    ClickSlot,  // click one numbered slot
+    WheelPick,  // pick a numbered option of a radial wheel
+    Camera,     // a head-camera request: "centre", "calibrate", "focus game"
+    TeachItem,  // learn what a slot holds under a label
+    WhatItem,   // say what is in a slot
     Look,       // move the mouse: "move mouse up 150 pixels"
     Mute,       // mute or unmute the game's voice chat
     Bcast,      // talk to everyone on the game's voice chat

@@ -33,8 +33,8 @@ public static class CommandPhrases
             }
         }
 
-        foreach (var g in cmd.StopPhrases)
-            yield return (MatchKind.ReleaseCommand, g);
+        foreach (var stopPhrase in cmd.StopPhrases)
+            yield return (MatchKind.ReleaseCommand, stopPhrase);
     }
 
     /// <summary>

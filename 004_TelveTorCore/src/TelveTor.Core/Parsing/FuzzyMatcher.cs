@@ -124,15 +124,15 @@ public sealed class FuzzyMatcher
         }
 
         if (bestT is null) return null;
-        var (t2, score) = bestT.Value;
+        var (template, score) = bestT.Value;
 
         if (score < .92 && score - second < Margin) score = Math.Min(score, Threshold - .01);
 
-        var slotValues2 = new Dictionary<string, string>();
-        for (int i = 0; i < t2.NumberSlots.Count; i++) slotValues2[t2.NumberSlots[i]] = numbers[i].ToString();
-        foreach (var (key2, value) in t2.FixedSlots) { slotValues2[key2] = value; }
+        var slots = new Dictionary<string, string>();
+        for (int i = 0; i < template.NumberSlots.Count; i++) slots[template.NumberSlots[i]] = numbers[i].ToString();
+        foreach (var (name, value) in template.FixedSlots) { slots[name] = value; }
 
-        return (new CommandMatch(t2.Kind, t2.Command, slotValues2), Math.Min(1, score));
+        return (new CommandMatch(template.Kind, template.Command, slots), Math.Min(1, score));
     }
 
     private static List<string> Parts(string phrase, VoiceCommand? cmd) =>
@@ -208,8 +208,8 @@ public sealed class FuzzyMatcher
     private static double GapCost(string s, int k)
     {
         if (s[k] == ' ') return .25;
-        bool gap = k + 1 == s.Length || s[k + 1] == ' ';
-        return !gap || "aeiou".Contains(s[k]) ? 1 : .5;
+        bool endsWord = k + 1 == s.Length || s[k + 1] == ' ';
+        return !endsWord || "aeiou".Contains(s[k]) ? 1 : .5;
     }
 
     /// <summary>How alike two spellings sound: 1 the same, 0 nothing shared.</summary>

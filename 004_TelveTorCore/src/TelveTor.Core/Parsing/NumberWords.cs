@@ -60,7 +60,7 @@ public static class NumberWords
             if (start + 2 < tokens.Count && Joiners.Contains(Fold(tokens[start + 1])) && UnitAt(tokens, start + 2, out u))
                 { value += u; return 3; }
         }
-        if (value == 10 && UnitAt(tokens, start + 1, out int ten) && ten >= 7) { value += ten; return 2; }
+        if (value == 10 && UnitAt(tokens, start + 1, out int unit) && unit >= 7) { value += unit; return 2; }
         return 1;
     }
 

@@ -63,9 +63,9 @@ public sealed class VoicePrint
         if (references.Count == 0) return 0;
         var e = Normalize(embedding);
 
-        double peak = Cosine(Centroid(references), e);
-        double typical = references.Select(s => Cosine(s, e)).OrderByDescending(x => x).Take(3).Average();
-        return 0.5 * peak + 0.5 * typical;
+        double centroid = Cosine(Centroid(references), e);
+        double nearest = references.Select(s => Cosine(s, e)).OrderByDescending(x => x).Take(3).Average();
+        return 0.5 * centroid + 0.5 * nearest;
     }
 
     public double? Margin(float[] embedding)

@@ -157,13 +157,13 @@ public static class InventoryVision
         }
 
         var invGrid = new SlotGrid(ibx + pitch / 2, iby + pitch / 2, pitch, 6, 4, inv / bg);
-        var belt1 = new SlotGrid(ibx + pitch / 2, beltBy + pitch / 2, pitch, 6, 1, belt / bg);
+        var beltGrid = new SlotGrid(ibx + pitch / 2, beltBy + pitch / 2, pitch, 6, 1, belt / bg);
 
         // Loot grid to the right of the inventory at about the same pitch, searched from near the
         // top of the screen down to the belt row.
         SlotGrid? loot = null;
         double lp = 0, lbx = 0;
-        double RowScore(double id) => GridScore(e, lbx, id, lp, 6, 1);
+        double RowScore(double y) => GridScore(e, lbx, y, lp, 6, 1);
         double lbyFirst = 0, lbest = -1;
         for (double p = pitch * 0.9; p <= pitch * 1.03; p += 0.5)
         {
@@ -182,7 +182,7 @@ public static class InventoryVision
             double s = GridScore(e, lbx, ys, lp, 6, rows);
             if (s >= inv * 0.5) loot = new SlotGrid(lbx + lp / 2, ys + lp / 2, lp, 6, rows, s / bg);
         }
-        return new InventoryLayout(belt1, invGrid, loot);
+        return new InventoryLayout(beltGrid, invGrid, loot);
     }
 
     /// <summary>
@@ -197,7 +197,7 @@ public static class InventoryVision
         return low is null ? null : new InventoryLayout(
             Up(low.Belt), Up(low.Inventory), low.Loot is { } lt ? Up(lt) : null);
 
-        static SlotGrid Up(SlotGrid h) => h with { X0 = h.X0 * 2 + 0.5, Y0 = h.Y0 * 2 + 0.5, Pitch = h.Pitch * 2 };
+        static SlotGrid Up(SlotGrid grid) => grid with { X0 = grid.X0 * 2 + 0.5, Y0 = grid.Y0 * 2 + 0.5, Pitch = grid.Pitch * 2 };
     }
 
     /// <summary>Average the image down by an integer factor.</summary>

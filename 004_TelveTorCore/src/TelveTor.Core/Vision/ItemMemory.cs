@@ -283,9 +283,9 @@ public sealed class ItemMemory
     void Add(ItemLook look, string label)
     {
         _entries.Add(new Entry(label, look));
-        var n = _entries.Where(e => e.Label.Equals(label, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (n.Count > MaxPerLabel)
-            _entries.Remove(n[0]);
+        var sameLabel = _entries.Where(e => e.Label.Equals(label, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (sameLabel.Count > MaxPerLabel)
+            _entries.Remove(sameLabel[0]);
     }
 
     /// <summary>Durable text for the library.</summary>
