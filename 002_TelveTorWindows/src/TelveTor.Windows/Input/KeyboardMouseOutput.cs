@@ -69,7 +69,7 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
         }
         finally
         {
-            Let(codes);
+            LetGo(codes);
             InputSent?.Invoke($"tap {name}" + (durationMs > 0 ? $" for {durationMs} ms" : ""));
         }
     }
@@ -86,7 +86,7 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
     public Task ReleaseAsync(Control control)
     {
         var name = control.NameFor(Kind);
-        Let(Known(name));
+        LetGo(Known(name));
         lock (_held) _held.Remove(name);
         InputSent?.Invoke("release " + name);
         return Task.CompletedTask;
@@ -104,7 +104,7 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
     public void Sweep()
     {
         foreach (var name in SweepKeys)
-            if (Codes(name) is { } codes) Let(codes);
+            if (Codes(name) is { } codes) LetGo(codes);
         InputSent?.Invoke($"swept {SweepKeys.Count} keys");
     }
 
@@ -139,7 +139,7 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
             await Task.Delay(15, ct);            // let the game see the pointer arrive before the press
             Press(codes);
             try { await Task.Delay(TapMs, ct); }
-            finally { Let(codes); }
+            finally { LetGo(codes); }
             InputSent?.Invoke($"{name} at {point.X:0.000},{point.Y:0.000} ({x},{y})");
         }
     }
@@ -163,7 +163,7 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
         }
         finally
         {
-            Let(codes);
+            LetGo(codes);
         }
         InputSent?.Invoke($"drag {name} {from.X:0.000},{from.Y:0.000} to {to.X:0.000},{to.Y:0.000}");
     }
@@ -225,7 +225,7 @@ public sealed class KeyboardMouseOutput : IControlOutput, ISweepable
     }
 
     /// <summary>Lets go in the reverse order, so a chord's modifier is still down when its key goes up.</summary>
-    private static void Let(IReadOnlyList<KeyCode> codes)
+    private static void LetGo(IReadOnlyList<KeyCode> codes)
     {
         for (var i = codes.Count - 1; i >= 0; i--) Send(Event(codes[i], up: true));
     }

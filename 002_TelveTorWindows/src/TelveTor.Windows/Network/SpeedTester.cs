@@ -43,17 +43,17 @@ public sealed class SpeedTester
             var list = new List<SpeedServer>();
             foreach (var s in doc.RootElement.EnumerateArray())
             {
-                string E(string n) => s.TryGetProperty(n, out var p) && p.ValueKind == JsonValueKind.String
+                string Str(string n) => s.TryGetProperty(n, out var p) && p.ValueKind == JsonValueKind.String
                     ? p.GetString() ?? "" : "";
-                var baseUrl = E("server");
+                var baseUrl = Str("server");
                 if (!baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) continue;
                 string Abs(string part) => baseUrl.TrimEnd('/') + "/" + part.TrimStart('/');
-                var raw = E("name");
+                var raw = Str("name");
                 int paren = raw.LastIndexOf(" (", StringComparison.Ordinal);
                 string name = paren > 0 ? raw[..paren] : raw;
-                string city = paren > 0 ? raw[(paren + 2)..].TrimEnd(')') : "LibreSpeed";
-                list.Add(new SpeedServer(name, city, Abs(E("pingURL")),
-                    Abs(E("dlURL")) + "?ckSize=25", Abs(E("ulURL"))));
+                string provider = paren > 0 ? raw[(paren + 2)..].TrimEnd(')') : "LibreSpeed";
+                list.Add(new SpeedServer(name, provider, Abs(Str("pingURL")),
+                    Abs(Str("dlURL")) + "?ckSize=25", Abs(Str("ulURL"))));
             }
             return list;
         }

@@ -35,7 +35,7 @@ public static partial class QuadStickPorts
     }
     catch
     {
-      // Ignore: SerialPort::GetPortNames fallback below.
+      // Ignore: SerialPort.GetPortNames fallback below.
     }
 
     foreach (var port in SerialPort.GetPortNames())

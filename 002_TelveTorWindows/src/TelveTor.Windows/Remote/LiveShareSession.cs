@@ -21,7 +21,7 @@ public sealed class LiveShareSession : IAsyncDisposable
     private const int MaxWrongCodes = 5;
     private const int FrameMs = 200, MaxWidth = 1280, Quality = 60;
 
-    private readonly LiveShareOptions _o;
+    private readonly LiveShareOptions _options;
     private readonly CancellationTokenSource _stop = new();
     // Lines wait here for the socket; a stalled connection drops the oldest instead of holding up the caller.
     private readonly Channel<string> _logs = Channel.CreateBounded<string>(
@@ -36,7 +36,7 @@ public sealed class LiveShareSession : IAsyncDisposable
 
     public LiveShareSession(LiveShareOptions options)
     {
-        _o = options;
+        _options = options;
         Code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
     }
 
@@ -105,8 +105,8 @@ public sealed class LiveShareSession : IAsyncDisposable
             var socket = _socket = new LiveSocket(ws);
             try
             {
-                await ws.ConnectAsync(SocketUri(_o.Relay), ct);
-                await socket.SendAsync(new LiveMessage(Msg.Hello) { Role = "tester", Tester = _o.Identity }, ct);
+                await ws.ConnectAsync(SocketUri(_options.Relay), ct);
+                await socket.SendAsync(new LiveMessage(Msg.Hello) { Role = "tester", Tester = _options.Identity }, ct);
                 wait = TimeSpan.FromSeconds(1);
                 // The tester is sent no pictures, so binary frames are refused.
                 while (await socket.ReceiveAsync(0, ct) is { } frame)
@@ -199,7 +199,7 @@ public sealed class LiveShareSession : IAsyncDisposable
             await SendAsync(socket, new LiveMessage(Msg.Rejected) { Text = "someone is already watching" });
             return;
         }
-        if (!ViewerKey.Verify(_o.TrustedViewerKeys, Encoding.UTF8.GetBytes(m.Nonce + m.Code), m.Sig))
+        if (!ViewerKey.Verify(_options.TrustedViewerKeys, Encoding.UTF8.GetBytes(m.Nonce + m.Code), m.Sig))
         {
             Log?.Invoke("Live view: refused a viewer whose key isn't trusted");
             await SendAsync(socket, new LiveMessage(Msg.Rejected) { Text = "this viewer isn't trusted" });
@@ -230,7 +230,7 @@ public sealed class LiveShareSession : IAsyncDisposable
 
     private LiveMessage StateMessage()
     {
-        var area = _o.Area();
+        var area = _options.Area();
         return new LiveMessage(Msg.State) { Control = ControlAllowed, Width = area.Width, Height = area.Height };
     }
 
@@ -254,7 +254,7 @@ public sealed class LiveShareSession : IAsyncDisposable
     {
         try
         {
-            var output = _o.Output;
+            var output = _options.Output;
             switch (m.Type)
             {
                 case Msg.Release:
@@ -275,7 +275,7 @@ public sealed class LiveShareSession : IAsyncDisposable
                 case Msg.Mouse:
                     if (m is { X: { } x, Y: { } y })
                     {
-                        var area = _o.Area();
+                        var area = _options.Area();
                         KeyboardMouseOutput.MoveToScreen(area.X + (int)Math.Round(x * (area.Width - 1)),
                             area.Y + (int)Math.Round(y * (area.Height - 1)));
                     }
@@ -328,7 +328,7 @@ public sealed class LiveShareSession : IAsyncDisposable
         {
             try
             {
-                await _o.Output.ReleaseAsync(new Control(null, name)).ConfigureAwait(false);
+                await _options.Output.ReleaseAsync(new Control(null, name)).ConfigureAwait(false);
             }
             catch (Exception e)
             {
@@ -346,7 +346,7 @@ public sealed class LiveShareSession : IAsyncDisposable
             ulong last = 0;
             while (!ct.IsCancellationRequested)
             {
-                if (screen.Capture(_o.Area(), MaxWidth, Quality, last) is { Jpeg.Length: > 0 } picture)
+                if (screen.Capture(_options.Area(), MaxWidth, Quality, last) is { Jpeg.Length: > 0 } picture)
                 {
                     await socket.SendBinaryAsync(picture.Jpeg, ct);
                     last = picture.Fingerprint;

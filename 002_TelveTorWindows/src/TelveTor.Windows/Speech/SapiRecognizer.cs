@@ -85,7 +85,7 @@ public sealed class SapiRecognizer : ISpeechRecognizer, IDisposable
     }
 
     public void SetPhrases(IReadOnlyList<string> phrases, int maxChained = 3) =>
-        SetPhrases(phrases, maxChained, (string?)null, null);
+        SetPhrases(phrases, maxChained, null, null);
 
     /// <summary>Grammar built by <see cref="SapiGrammar.Build"/>.</summary>
     public void SetPhrases(IReadOnlyList<string> phrases, int maxChained, string? commandWord, IEnumerable<string>? bare)

@@ -213,16 +213,16 @@ public sealed class FaceTrackingClient : IDisposable
             // would stop for good.
             catch (SocketException) { continue; }
 
-            Message root;
-            try { using var parsedRoot = JsonDocument.Parse(result.Buffer); root = new Message { Root = parsedRoot.RootElement.Clone() }; }
+            JsonElement root;
+            try { using var document = JsonDocument.Parse(result.Buffer); root = document.RootElement.Clone(); }
             catch (JsonException) { continue; }
-            if (root.Root.TryGetProperty("status", out var st))
+            if (root.TryGetProperty("status", out var st))
             {
                 if (st.GetString() == "started") _openFailures = 0;
                 Status?.Invoke(st.GetString() ?? "");
                 continue;
             }
-            if (root.Root.TryGetProperty("error", out var e))
+            if (root.TryGetProperty("error", out var e))
             {
                 // Can't-open is the one error with an automatic cure: something else is
                 // holding the camera, and releasing it is usually all it takes. Say so,
@@ -239,9 +239,9 @@ public sealed class FaceTrackingClient : IDisposable
                 continue;
             }
 
-            var face = root.Root.TryGetProperty("face", out var f) && f.GetBoolean();
+            var face = root.TryGetProperty("face", out var f) && f.GetBoolean();
             var blend = new Dictionary<string, double>();
-            if (face && root.Root.TryGetProperty("b", out var bl))
+            if (face && root.TryGetProperty("b", out var bl))
                 foreach (var p in bl.EnumerateObject()) blend[p.Name] = p.Value.GetDouble();
 
             var frame = new FaceFrame(
@@ -255,8 +255,6 @@ public sealed class FaceTrackingClient : IDisposable
 
     public void Dispose() => Stop();
 
-    private static double Num(string name, in Message root) =>
-        root.Root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
-
-    private struct Message { public JsonElement Root; }
+    private static double Num(string name, in JsonElement root) =>
+        root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
 }
