@@ -97,7 +97,7 @@ public partial class App : Application
         _showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName);
         new Thread(() => { while (_showSignal.WaitOne()) Dispatcher.BeginInvoke(ShowMain); }) { IsBackground = true, Name = "show-signal" }.Start();
         SessionEnding += (_, _) => Quit(); // Windows is shutting down: let go of the buttons on the way out
-        if (e.Args.Contains("--debug"))
+        if (e.Args.Contains(DebugLog.Arg))
             DebugLog.Start();
 
         _controller = new AssistantController();
@@ -165,7 +165,7 @@ public partial class App : Application
         if (_controller.Settings.ShowOverlay)
             _overlay.Show();
 
-        if (!e.Args.Contains("--minimized"))
+        if (!e.Args.Contains(StartupRegistration.MinimizedArg))
             _main.Show();
     }
 
@@ -317,8 +317,7 @@ public partial class App : Application
     private static IReadOnlyList<SlotRegion> Merge(LiveSlots? live, IReadOnlyList<SlotRegion> profile)
     {
         if (live is null) return profile;
-        var regions = live.Regions.Concat(profile.Where(p => !live.Regions.Any(r => r.Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase)))).ToList();
-        return regions;
+        return live.Regions.Concat(profile.Where(p => !live.Regions.Any(r => r.Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase)))).ToList();
     }
 
     public void ShowVoiceTraining(bool selfTest = false)

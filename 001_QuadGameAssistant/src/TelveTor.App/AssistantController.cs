@@ -275,8 +275,7 @@ public sealed class AssistantController : IDisposable
     {
         if (Settings.CameraName is null)
             return;
-        var cameras = CameraList.List();
-        var present = cameras.FirstOrDefault(c => c.Name == Settings.CameraName);
+        var present = CameraList.List().FirstOrDefault(c => c.Name == Settings.CameraName);
         if (present is not null && present.Index != Settings.FaceTracking.Camera)
             Settings.FaceTracking.Camera = present.Index;   // moved to another port; no popup
     }
@@ -648,7 +647,7 @@ public sealed class AssistantController : IDisposable
                 HeadCamera.Frozen = false;
                 Log?.Invoke("Nothing was paused: unfroze the head camera");
                 break;
-            case "end sharing":
+            case EndSharingRequest:
                 LiveEndRequested?.Invoke();
                 return;
             case "calibrate":
@@ -657,7 +656,7 @@ public sealed class AssistantController : IDisposable
             case "train voice":
                 TrainingRequested?.Invoke();
                 return;
-            case "focus game":
+            case FocusGameRequest:
                 FocusGame();
                 return;
             case "preview":
@@ -1084,19 +1083,19 @@ public sealed class AssistantController : IDisposable
         if (print is null)
             return true;
         var vp = Voice.Print;
-        var me = vp.Margin(print) is { } margin ? margin : vp.Score(print);
-        var yes = vp.IsPlayer(print);
-        LastVoiceCheck = (what, me, yes);
-        Log?.Invoke($"Voice lock: {(yes ? "✓ you" : "✗ not your voice, ignored")} ({me:+0.00;-0.00}) {what}");
+        var score = vp.Margin(print) is { } margin ? margin : vp.Score(print);
+        var mine = vp.IsPlayer(print);
+        LastVoiceCheck = (what, score, mine);
+        Log?.Invoke($"Voice lock: {(mine ? "✓ you" : "✗ not your voice, ignored")} ({score:+0.00;-0.00}) {what}");
         VoiceLockChanged?.Invoke();                         // the Voice page shows the result
         // What is learned from play is saved at most once a minute.
-        if (yes && vp.Learn(print, vp.Score(print)) && Environment.TickCount64 > _voiceSaveDue)
+        if (mine && vp.Learn(print, vp.Score(print)) && Environment.TickCount64 > _voiceSaveDue)
         {
             _voiceSaveDue = Environment.TickCount64 + 60000;
             Voice.Save(VoicePath);
         }
 
-        return yes;
+        return mine;
     }
 
     /// <summary>Adds a sample of the player's voice, plus the same sentence in a few installed voices as others to tell apart.</summary>
@@ -1111,8 +1110,8 @@ public sealed class AssistantController : IDisposable
             // The same sentence in a few installed voices, so the lock has other voices to compare against.
             foreach (var name in CohortVoices().Take(3))
             {
-                var pcm5 = Synthesize(name, said);
-                var emb = pcm5 is null ? null : sp.Embed(pcm5);
+                var pcm = Synthesize(name, said);
+                var emb = pcm is null ? null : sp.Embed(pcm);
                 if (emb is not null && Voice.Print.Cohort.Count < 150)
                     Voice.Print.Cohort.Add(VoicePrint.Normalize(emb));
             }
@@ -1484,7 +1483,7 @@ public sealed class AssistantController : IDisposable
         if (matches.Count == 0)
             return false;
         var threshold = matches.Select(m => m.Command?.MinConfidence).OfType<double>().DefaultIfEmpty(ActiveProfile.MinConfidence).Max();
-        return r.Confidence >= threshold || (OnlyLetsGo(matches) && r.Confidence >= 0.30);
+        return r.Confidence >= threshold || (OnlyLetsGo(matches) && r.Confidence >= StopMinConfidence);
     }
 
     private bool CommandWordOn => !string.IsNullOrWhiteSpace(Settings.CommandWord);

@@ -17,7 +17,7 @@ using TelveTor.Windows.Input;
 using TelveTor.Windows.Network;
 using TelveTor.Windows.Vision;
 using TelveTor.App.Theme;
-using color = System.Windows.Media.Color;
+using Color = System.Windows.Media.Color;
 using TelveTor.Windows.Diagnostics;
 using System.Windows.Media;
 
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
 
         var samples = voice.Print.Enrolled.Count;
         VoiceLockStatus.Text = !voice.Print.Trained
-            ? $"Learns your voice during voice training ({samples} of 5 samples so far). Press TRAIN."
+            ? $"Learns your voice during voice training ({samples} of {VoicePrint.MinSamples} samples so far). Press TRAIN."
             : !voice.VoiceLock
                 ? "Trained, but switched off: every voice can give commands."
                 : $"On: only your voice gives commands. Trained on {samples} samples, still learning ({voice.Print.Learned.Count} more from play).";
@@ -521,7 +521,7 @@ public partial class MainWindow : Window
 
         var centerX = width / 2;
         var centerY = height / 2;
-        var dotSize = HeadDot.Width / 2;
+        var dotRadius = HeadDot.Width / 2;
 
         // Deadzone ring: the size of the camera's yaw range (which matches the box).
         var deadRadius = cam.DeadZoneDegrees / cam.YawRangeDegrees * (width / 2);
@@ -538,12 +538,12 @@ public partial class MainWindow : Window
         CrossV.Y2 = height;
         CrossV.X1 = CrossV.X2 = centerX;
 
-        var x = centerX + Math.Clamp(yaw / cam.YawRangeDegrees, -1, 1) * (width / 2 - dotSize)
+        var x = centerX + Math.Clamp(yaw / cam.YawRangeDegrees, -1, 1) * (width / 2 - dotRadius)
             * (cam.InvertX ? -1 : 1);
-        var y = centerY + Math.Clamp(pitch / cam.PitchRangeDegrees, -1, 1) * (height / 2 - dotSize)
+        var y = centerY + Math.Clamp(pitch / cam.PitchRangeDegrees, -1, 1) * (height / 2 - dotRadius)
             * (cam.InvertY ? -1 : 1);
-        Canvas.SetLeft(HeadDot, x - dotSize);
-        Canvas.SetTop(HeadDot, y - dotSize);
+        Canvas.SetLeft(HeadDot, x - dotRadius);
+        Canvas.SetTop(HeadDot, y - dotRadius);
 
         HeadDot.Opacity = tracking && _controller.FaceStatus != "off" ? 1 : 0.25;
 
@@ -714,7 +714,7 @@ public partial class MainWindow : Window
         SystemChart.WarnWord = def.WarnWord;
         SystemChart.DangerWord = def.DangerWord;
         SystemChart.Format = def.Format;
-        SystemChart.LineColor = key == "temp" ? color.FromRgb(255, 59, 87) : color.FromRgb(77, 141, 255);
+        SystemChart.LineColor = key == "temp" ? Color.FromRgb(255, 59, 87) : Color.FromRgb(77, 141, 255);
         RefreshSystemChart();
     }
 
@@ -1057,7 +1057,7 @@ public partial class MainWindow : Window
         if (!slow)
         {
             double? baseline = netSample.Avg + 10;
-            var busyRouter = homeSample.Avg is { } bad && baseline is not null && bad > baseline;
+            var busyRouter = homeSample.Avg is { } routerAvg && baseline is not null && routerAvg > baseline;
             var note = busyRouter
                 ? " (Your router answers test pings slowly; that's normal, it puts real traffic first.)"
                 : "";
@@ -1261,17 +1261,17 @@ public partial class MainWindow : Window
                 {
                     case SpeedPhase.Ping:
                         Gauge.CenterOverride = "PING";
-                        Gauge.Accent = color.FromRgb(174, 187, 216);
+                        Gauge.Accent = Color.FromRgb(174, 187, 216);
                         Gauge.AnimateTo(0, "MEASURING PING");
                         break;
                     case SpeedPhase.Download:
                         Gauge.CenterOverride = null;
-                        Gauge.Accent = color.FromRgb(77, 141, 255);
+                        Gauge.Accent = Color.FromRgb(77, 141, 255);
                         Gauge.AnimateTo(p.LiveMbps, "▼ DOWNLOAD");
                         break;
                     case SpeedPhase.Upload:
                         Gauge.CenterOverride = null;
-                        Gauge.Accent = color.FromRgb(255, 59, 87);
+                        Gauge.Accent = Color.FromRgb(255, 59, 87);
                         Gauge.AnimateTo(p.LiveMbps, "▲ UPLOAD");
                         break;
                 }
@@ -1298,7 +1298,7 @@ public partial class MainWindow : Window
             var bestPing = ok.Min(r => r.PingMs);
 
             Gauge.CenterOverride = null;
-            Gauge.Accent = color.FromRgb(43, 212, 125);
+            Gauge.Accent = Color.FromRgb(43, 212, 125);
             Gauge.AnimateTo(best ?? 0, "✔ BEST DOWNLOAD");
             SpeedStatus.Text = $"Done: best {best:0.0} Mbps down, {bestUp:0.0} Mbps up, {bestPing:0} ms ping";
 
@@ -1639,7 +1639,7 @@ public partial class MainWindow : Window
         NavStateText.Text = paused ? "PAUSED" : listening ? "LISTENING" : "MIC OFF";
         NavStateDot.Fill = (System.Windows.Media.Brush)FindResource(paused ? "StatusWarn" : listening ? "StatusGood" : "Text3");
         NavStateDot.Effect = listening && !paused
-            ? new System.Windows.Media.Effects.DropShadowEffect { Color = color.FromRgb(43, 212, 125), BlurRadius = 10, ShadowDepth = 0 }
+            ? new System.Windows.Media.Effects.DropShadowEffect { Color = Color.FromRgb(43, 212, 125), BlurRadius = 10, ShadowDepth = 0 }
             : null;
         NavStateCard.BorderBrush = (System.Windows.Media.Brush)FindResource(paused ? "StatusWarn" : listening ? "StrokeHot" : "Stroke");
 
