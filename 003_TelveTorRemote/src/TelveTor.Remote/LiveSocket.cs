@@ -116,7 +116,7 @@ public sealed class ViewerKey : IDisposable
                 pub.ImportSubjectPublicKeyInfo(Convert.FromBase64String(p), out _);
                 if (pub.VerifyData(payload, raw, HashAlgorithmName.SHA256)) return true;
             }
-            catch (Exception e) when (e is FormatException or System.Security.Cryptography.CryptographicException) { }
+            catch (Exception e) when (e is FormatException or CryptographicException) { }
         return false;
     }
 
