@@ -17,26 +17,26 @@ internal sealed class LiveHelp
 
     public static readonly Uri DefaultRelay = new("https://relay.example");
 
-    private readonly AssistantController _c;
+    private readonly AssistantController _controller;
     private readonly System.Windows.Threading.Dispatcher _ui;
     private LiveIndicator? _indicator;
 
     public LiveHelp(AssistantController controller, System.Windows.Threading.Dispatcher ui)
     {
-        _c = controller;
+        _controller = controller;
         _ui = ui;
         // Saying "disconnect" ends the sharing right away, wherever the player is in the app.
-        _c.LiveEndRequested += () => _ui.BeginInvoke(async () =>
+        _controller.LiveEndRequested += () => _ui.BeginInvoke(async () =>
         {
             if (Session is null)
             {
                 return;
             }
             await StopAsync("you said \"disconnect\"");
-            _c.Say("Screen sharing ended");
+            _controller.Say("Screen sharing ended");
         });
-        _c.Log += line => Session?.PostLog(DiagnosticsUploader.Redact(line));
-        _c.Heard += (r, matches, accepted) =>
+        _controller.Log += line => Session?.PostLog(DiagnosticsUploader.Redact(line));
+        _controller.Heard += (r, matches, accepted) =>
         {
             // Every heard phrase with its confidence and whether it fired, so the helper can see why nothing happened.
             var s = Session;
@@ -59,25 +59,25 @@ internal sealed class LiveHelp
         {
             return;
         }
-        var relayText = _c.Settings.LiveRelayUrl;
+        var relayText = _controller.Settings.LiveRelayUrl;
         var relay = Uri.TryCreate(relayText, UriKind.Absolute, out var u) ? u : DefaultRelay;
-        var name = string.IsNullOrWhiteSpace(_c.Settings.PlayerName) ? "" : _c.Settings.PlayerName.Trim();
+        var name = string.IsNullOrWhiteSpace(_controller.Settings.PlayerName) ? "" : _controller.Settings.PlayerName.Trim();
         var options = new LiveShareOptions
         {
             Relay = relay,
-            Identity = new TesterIdentity(_c.InstallId, name, Environment.MachineName, AssistantController.AppVersion.ToString(3)),
+            Identity = new TesterIdentity(_controller.InstallId, name, Environment.MachineName, AssistantController.AppVersion.ToString(3)),
             TrustedViewerKeys = new[] { ViewerPublicKey },
             Area = SharedArea,
-            Output = _c.Keyboard,
+            Output = _controller.Keyboard,
         };
         var s = new LiveShareSession(options);
-        s.Log += _c.Notice;
+        s.Log += _controller.Notice;
         // A phrase sent by the helper runs the same way as a spoken one.
         s.RunCommand = async text =>
-            await _c.RunTextAsync(text) ? $"Ran \"{text}\"" : $"No command matched \"{text}\" (or the assistant is paused)";
+            await _controller.RunTextAsync(text) ? $"Ran \"{text}\"" : $"No command matched \"{text}\" (or the assistant is paused)";
         s.Changed += () => _ui.BeginInvoke(OnSessionChanged);
         Session = s;
-        _c.Notice($"Live view: sharing switched on by the player (code {s.Code}, relay {relay.Host})");
+        _controller.Notice($"Live view: sharing switched on by the player (code {s.Code}, relay {relay.Host})");
         s.Start();
         _indicator ??= new LiveIndicator(this);
         _indicator.Update();
@@ -93,7 +93,7 @@ internal sealed class LiveHelp
             return;
         }
         Session = null;
-        _c.Notice($"Live view: sharing switched off ({why})");
+        _controller.Notice($"Live view: sharing switched off ({why})");
         _indicator?.Update();
         Changed?.Invoke();
         await s.DisposeAsync();
@@ -109,7 +109,7 @@ internal sealed class LiveHelp
         }
     }
 
-    public ScreenRect SharedArea() => ScreenRect.MonitorOf(_c.GameWindow);
+    public ScreenRect SharedArea() => ScreenRect.MonitorOf(_controller.GameWindow);
 
     private void OnSessionChanged()
     {
@@ -120,7 +120,7 @@ internal sealed class LiveHelp
             {
                 // Too many wrong codes: close it so nobody can keep guessing.
                 _ = StopAsync("locked after too many wrong codes");
-                _c.Notice("Live view: locked after wrong codes. Switch it on again for a new code.");
+                _controller.Notice("Live view: locked after wrong codes. Switch it on again for a new code.");
             }
         }
         _indicator?.Update();

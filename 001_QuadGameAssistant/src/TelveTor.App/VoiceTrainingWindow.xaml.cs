@@ -15,7 +15,7 @@ namespace TelveTor.App;
 /// </summary>
 public partial class VoiceTrainingWindow : Window
 {
-    private readonly AssistantController _c;
+    private readonly AssistantController _controller;
     private CancellationTokenSource? _run;
     private TaskCompletionSource<(float[] clip, int ms)>? _waiting;
     private TaskCompletionSource? _skip;
@@ -32,19 +32,19 @@ public partial class VoiceTrainingWindow : Window
     {
         InitializeComponent();
         Theme.WindowTheme.Apply(this);
-        _c = controller;
-        _c.UtteranceCaptured += OnUtterance;
-        _c.WhisperHeard += OnTranscribed;
-        _c.AudioLevel += OnLevel;
+        _controller = controller;
+        _controller.UtteranceCaptured += OnUtterance;
+        _controller.WhisperHeard += OnTranscribed;
+        _controller.AudioLevel += OnLevel;
         Closed += (_, _) =>
         {
             _run?.Cancel();
-            _c.UtteranceCaptured -= OnUtterance;
-            _c.WhisperHeard -= OnTranscribed;
-            _c.AudioLevel -= OnLevel;
-            _c.Training = false;
+            _controller.UtteranceCaptured -= OnUtterance;
+            _controller.WhisperHeard -= OnTranscribed;
+            _controller.AudioLevel -= OnLevel;
+            _controller.Training = false;
         };
-        MicName.Text = _c.MicrophoneName;       // shown up front: the first thing to check
+        MicName.Text = _controller.MicrophoneName;       // shown up front: the first thing to check
         SetStep(0);
     }
 
@@ -78,7 +78,7 @@ public partial class VoiceTrainingWindow : Window
 
     private async void Start_Click(object sender, RoutedEventArgs e)
     {
-        if (!_c.HasWhisper)
+        if (!_controller.HasWhisper)
         {
             PromptText.Text = "Turn on Hybrid speech";
             StatusText.Text = "Voice training listens with Whisper. On the Voice page set Engine to \"Hybrid (best)\", then press START again.";
@@ -87,9 +87,9 @@ public partial class VoiceTrainingWindow : Window
 
         // If the active profile holds few of the quick-set commands, train on the profile
         // that holds the most; training only ADDS phrases, so nothing is lost.
-        var profile = _c.ActiveProfile;
+        var profile = _controller.ActiveProfile;
         if (Trainable(profile) < 5)
-            profile = _c.Store.Profiles.Select(p => _c.Store.Effective(p))
+            profile = _controller.Store.Profiles.Select(p => _controller.Store.Effective(p))
                                    .OrderByDescending(Trainable).FirstOrDefault() ?? profile;
         var commands = AllCommandsCheck.IsChecked == true
             ? profile.Commands.Where(c => c.Action.Type != ActionType.Mute
@@ -104,31 +104,31 @@ public partial class VoiceTrainingWindow : Window
         PauseButton.IsEnabled = SkipButton.IsEnabled = true;
         _run = new CancellationTokenSource();
         var ct = _run.Token;
-        _c.Training = true;
+        _controller.Training = true;
 
         _done = 0;
         _learned = _understood = 0;
         _total = 1                                              // the mic check
                + Sentences.Length                               // 6 sentences, one try each
                + commands.Count * CommandTries;                 // every command, each try
-        var voiceBefore = _c.Voice.Print.Enrolled.Count;
+        var voiceBefore = _controller.Voice.Print.Enrolled.Count;
         try
         {
             // ---- Step 1: is the microphone working? ----------------------------------
             SetStep(1);
-            _c.Say("Let's check your microphone. Say: testing one two three.");
+            _controller.Say("Let's check your microphone. Say: testing one two three.");
             await Task.Delay(3200, ct);     // let the question finish before listening
             SetDots(1);
 
             if (!await Ask("SAY", "testing, one, two, three", 500, 6000, ct))
             {
                 PromptText.Text = "I can't hear you";
-                StatusText.Text = "Check that " + _c.MicrophoneName + " is the right microphone (Voice page), that it isn't muted, and that Windows allows desktop apps to use it. Then press START again.";
+                StatusText.Text = "Check that " + _controller.MicrophoneName + " is the right microphone (Voice page), that it isn't muted, and that Windows allows desktop apps to use it. Then press START again.";
                 return;
             }
             // ---- Step 2: a few sentences to learn the voice ---------------------------
             SetStep(2);
-            _c.Say("Now read each sentence out loud.");
+            _controller.Say("Now read each sentence out loud.");
             await Task.Delay(2400, ct);     // let the question finish before listening
             for (var i = 0; i < Sentences.Length; i++)
             {
@@ -137,12 +137,12 @@ public partial class VoiceTrainingWindow : Window
                 // The clip is kept the moment it's heard (whatever the recognizer thinks of
                 // it) -- that is what teaches it this voice.
                 _ = await Ask($"READ THIS OUT LOUD   ·   {i + 1} OF {Sentences.Length}", sentence, 700, 8000, ct,
-                    clip => _c.EnrollVoiceAsync(clip, sentence));
+                    clip => _controller.EnrollVoiceAsync(clip, sentence));
             }
 
             // ---- Step 3: every command, so both sides learn your way of saying it -----
             SetStep(3);
-            _c.Say("Last step. Say each command.");
+            _controller.Say("Last step. Say each command.");
             await Task.Delay(2200, ct);
             for (var i = 0; i < commands.Count; i++)
             {
@@ -155,23 +155,23 @@ public partial class VoiceTrainingWindow : Window
                         clip =>
                         {
                             lock (_pending) _pending[clip] = cmd;   // tagged, so OnTranscribed can act
-                            _c.EnrollVoiceAsync(clip, say);         // ...and kept for the voice check
+                            _controller.EnrollVoiceAsync(clip, say);         // ...and kept for the voice check
                         });
                 }
             }
 
             SetStep(4);
             await Task.Delay(1500, ct);
-            var voiceAfter = _c.Voice.Print.Enrolled.Count;
-            if (_c.Voice.Print.Trained) _c.SetVoiceLock(true);      // switch voice lock on
+            var voiceAfter = _controller.Voice.Print.Enrolled.Count;
+            if (_controller.Voice.Print.Trained) _controller.SetVoiceLock(true);      // switch voice lock on
             PromptLabel.Text = "DONE";
             PromptText.Text = "All done!";
-            StatusText.Text = (_c.Voice.Print.Trained
+            StatusText.Text = (_controller.Voice.Print.Trained
                                   ? $"Voice lock is on, trained on {voiceAfter} samples ({voiceAfter - voiceBefore} new). "
                                   : "") +
                               $"Learned {_learned} new way(s) of saying commands; {_understood} already understood. " +
                               "It keeps learning while you play.";
-            _c.Say("All done. I know your voice now.");
+            _controller.Say("All done. I know your voice now.");
         }
         catch (OperationCanceledException)
         {
@@ -180,7 +180,7 @@ public partial class VoiceTrainingWindow : Window
         }
         finally
         {
-            _c.Training = false;
+            _controller.Training = false;
             StartButton.IsEnabled = AllCommandsCheck.IsEnabled = true;
             StartButton.Content = "START AGAIN";
             PauseButton.IsEnabled = SkipButton.IsEnabled = false;
@@ -313,18 +313,18 @@ public partial class VoiceTrainingWindow : Window
                     var silence = new short[480];
                     foreach (var _ in Enumerable.Range(0, 20))
                     {
-                        _c.InjectAudio(silence);
+                        _controller.InjectAudio(silence);
                         await Task.Delay(30);
                     }
                     for (var o = 0; o < pcm.Length; o += 480)
                     {
-                        _c.InjectAudio(pcm[o..Math.Min(pcm.Length, o + 480)]);
+                        _controller.InjectAudio(pcm[o..Math.Min(pcm.Length, o + 480)]);
                         await Task.Delay(30);
                     }
                     // Trailing silence closes the utterance.
                     foreach (var _ in Enumerable.Range(0, 40))
                     {
-                        _c.InjectAudio(silence);
+                        _controller.InjectAudio(silence);
                         await Task.Delay(30);
                     }
                 }
@@ -399,13 +399,13 @@ public partial class VoiceTrainingWindow : Window
         if (VoiceProfile.IsFiller(heard) || CommandMatcher.Tokenize(heard).Count > expected + 2)
             return (Outcome.Talk, "ignored (sounded like talk)");
 
-        var heardMatches = new CommandMatcher((_trainProfile ?? _c.ActiveProfile).Commands).Match(heard);
+        var heardMatches = new CommandMatcher((_trainProfile ?? _controller.ActiveProfile).Commands).Match(heard);
         if (heardMatches.Count == 1 && heardMatches[0].Command == cmd)
             return (Outcome.Understood, "✔ understood");
         if (heardMatches.Count > 0 && heardMatches.Any(m => m.Command != cmd))
             return (Outcome.Conflict, "⚠ sounds like \"" + (heardMatches.First(m => m.Command != cmd).Command?.Phrase ?? "stop") + "\", not learned");
 
-        var learned = _c.Teach(cmd.Phrase, heard);
+        var learned = _controller.Teach(cmd.Phrase, heard);
         return (learned ? Outcome.Learned : Outcome.Understood, learned ? "✔ learned your way of saying it" : "✔ already known");
     }
 
